@@ -1,0 +1,133 @@
+// Stand-in for the Unity engine (outside code): time, logging, the application and the scene.
+using System;
+using System.Diagnostics;
+
+namespace UnityEngine
+{
+    /// <summary>Frame time from the frames the host steps; real time from the real clock.</summary>
+    public static class Time
+    {
+        private static readonly Stopwatch clock = Stopwatch.StartNew();
+
+        /// <summary>Game time since the process started; it keeps running across scenes.</summary>
+        public static float time { get; private set; }
+        public static float deltaTime { get; private set; }
+        public static float unscaledDeltaTime => deltaTime;
+        public static int frameCount { get; private set; }
+        public static float realtimeSinceStartup => (float)clock.Elapsed.TotalSeconds;
+
+        internal static void Advance(float delta)
+        {
+            deltaTime = delta;
+            time += delta;
+            frameCount++;
+        }
+
+        internal static void Restart()
+        {
+            deltaTime = 0f;
+            frameCount = 0;
+        }
+    }
+
+    public enum LogType
+    {
+        Error,
+        Assert,
+        Warning,
+        Log,
+        Exception,
+    }
+
+    /// <summary>Writes to the console (standard error) and raises Application.logMessageReceived.</summary>
+    public static class Debug
+    {
+        public static void Log(object message, Object context = null) => Write(message, LogType.Log);
+        public static void LogWarning(object message, Object context = null) => Write(message, LogType.Warning);
+        public static void LogError(object message, Object context = null) => Write(message, LogType.Error);
+        public static void LogException(Exception exception, Object context = null) => Write(exception, LogType.Exception);
+
+        private static void Write(object message, LogType type)
+        {
+            var text = message?.ToString() ?? "Null";
+            Console.Error.WriteLine(type == LogType.Log ? text : $"{type}: {text}");
+            Application.RaiseLog(text, type);
+        }
+    }
+
+    public static class Application
+    {
+        public delegate void LogCallback(string condition, string stackTrace, LogType type);
+
+        public static event LogCallback logMessageReceived;
+
+        /// <summary>True while the host runs frames.</summary>
+        public static bool isPlaying { get; internal set; }
+
+        internal static void RaiseLog(string text, LogType type) => logMessageReceived?.Invoke(text, string.Empty, type);
+    }
+
+    /// <summary>Editor drawing: nothing is drawn.</summary>
+    public static class Gizmos
+    {
+        public static Color color { get; set; }
+        public static void DrawWireSphere(Vector3 center, float radius) { }
+        public static void DrawSphere(Vector3 center, float radius) { }
+    }
+
+    /// <summary>Rendering is plain data: nothing is drawn.</summary>
+    public class Renderer : Component
+    {
+        public bool enabled { get; set; } = true;
+    }
+
+    public class SkinnedMeshRenderer : Renderer { }
+
+    /// <summary>A speaker: nothing is heard.</summary>
+    public class AudioSource : Behaviour { }
+}
+
+namespace UnityEngine.SceneManagement
+{
+    public struct Scene
+    {
+        public string name { get; internal set; }
+    }
+
+    public static class SceneManager
+    {
+        private static Scene activeScene = new() { name = "Main" };
+
+        public static event Events.UnityAction<Scene> sceneUnloaded;
+
+        public static Scene GetActiveScene() => activeScene;
+
+        internal static void UnloadActiveScene() => sceneUnloaded?.Invoke(activeScene);
+    }
+}
+
+namespace UnityEngine.Events
+{
+    public delegate void UnityAction();
+    public delegate void UnityAction<T0>(T0 arg0);
+
+    public abstract class UnityEventBase { }
+
+    public class UnityEvent : UnityEventBase
+    {
+        private UnityAction listeners;
+
+        public void AddListener(UnityAction call) => listeners += call;
+        public void RemoveListener(UnityAction call) => listeners -= call;
+        public void Invoke() => listeners?.Invoke();
+    }
+
+    public class UnityEvent<T0> : UnityEventBase
+    {
+        private UnityAction<T0> listeners;
+
+        public void AddListener(UnityAction<T0> call) => listeners += call;
+        public void RemoveListener(UnityAction<T0> call) => listeners -= call;
+        public void Invoke(T0 arg0) => listeners?.Invoke(arg0);
+    }
+}
