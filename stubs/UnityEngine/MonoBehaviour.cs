@@ -8,6 +8,27 @@ namespace UnityEngine
     public class MonoBehaviour : Behaviour
     {
         internal bool Started { get; set; }
+
+        /// <summary>Runs the routine up to its first yield now, then steps it once a frame.</summary>
+        public Coroutine StartCoroutine(IEnumerator routine)
+        {
+            if (!gameObject.activeInHierarchy)
+            {
+                Debug.LogError($"Coroutine couldn't be started because the game object '{name}' is inactive!");
+                return null;
+            }
+            return new Coroutine(this, routine);
+        }
+
+        public void StopCoroutine(Coroutine routine) => routine?.Stop();
+
+        public void StopAllCoroutines() => Coroutine.StopAll(this);
+
+        /// <summary>Coroutines end when their object is deactivated; disabling the script alone keeps them.</summary>
+        internal override void OnDeactivated()
+        {
+            if (!gameObject.activeInHierarchy || IsDestroyed) StopAllCoroutines();
+        }
     }
 
     /// <summary>Position, rotation and scale in a parent/child hierarchy.</summary>
