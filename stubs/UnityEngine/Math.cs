@@ -117,9 +117,19 @@ namespace UnityEngine
     public static class Mathf
     {
         public static float Min(float a, float b) => a < b ? a : b;
+        public static int Min(int a, int b) => a < b ? a : b;
         public static float Max(float a, float b) => a > b ? a : b;
         public static float Abs(float f) => Math.Abs(f);
         public static int Clamp(int value, int min, int max) => value < min ? min : value > max ? max : value;
         public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
+        public static float Clamp01(float value) => Clamp(value, 0f, 1f);
+        public static int CeilToInt(float f) => (int)Math.Ceiling(f);
+
+        /// <summary>Between a and b by t, with t clamped to 0..1.</summary>
+        public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
+
+        /// <summary>Whether two floats are equal within a small relative margin.</summary>
+        public static bool Approximately(float a, float b) =>
+            Math.Abs(a - b) <= 1e-6f * Math.Max(1f, Math.Max(Math.Abs(a), Math.Abs(b)));
     }
 }

@@ -1,6 +1,7 @@
 // Stand-in for the Unity engine (outside code): time, logging, the application and the scene.
 using System;
 using System.Diagnostics;
+using System.IO;
 
 namespace UnityEngine
 {
@@ -55,6 +56,7 @@ namespace UnityEngine
         }
     }
 
+    /// <summary>The application: play state, data folder and the log event.</summary>
     public static class Application
     {
         public delegate void LogCallback(string condition, string stackTrace, LogType type);
@@ -63,6 +65,27 @@ namespace UnityEngine
 
         /// <summary>True while the host runs frames.</summary>
         public static bool isPlaying { get; internal set; }
+
+        /// <summary>
+        /// The app's data folder: SPACES_PERSISTENT_DATA_PATH when set (read on every access, so a
+        /// test can point it at a temporary folder), else ~/.local/share/Spaces. Created if missing.
+        /// </summary>
+        public static string persistentDataPath
+        {
+            get
+            {
+                var path = Environment.GetEnvironmentVariable("SPACES_PERSISTENT_DATA_PATH");
+                if (string.IsNullOrEmpty(path))
+                {
+                    path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Spaces");
+                }
+                Directory.CreateDirectory(path);
+                return path;
+            }
+        }
+
+        /// <summary>Nothing is opened: the address is logged.</summary>
+        public static void OpenURL(string url) => Debug.Log($"[Application] OpenURL {url}");
 
         internal static void RaiseLog(string text, LogType type) => logMessageReceived?.Invoke(text, string.Empty, type);
     }
@@ -82,9 +105,6 @@ namespace UnityEngine
     }
 
     public class SkinnedMeshRenderer : Renderer { }
-
-    /// <summary>A speaker: nothing is heard.</summary>
-    public class AudioSource : Behaviour { }
 }
 
 namespace UnityEngine.SceneManagement
@@ -100,9 +120,18 @@ namespace UnityEngine.SceneManagement
 
         public static event Events.UnityAction<Scene> sceneUnloaded;
 
+        public static event Events.UnityAction<Scene, Scene> activeSceneChanged;
+
         public static Scene GetActiveScene() => activeScene;
 
-        internal static void UnloadActiveScene() => sceneUnloaded?.Invoke(activeScene);
+        /// <summary>Unloads the active scene and makes a fresh "Main" scene active in its place.</summary>
+        internal static void UnloadActiveScene()
+        {
+            var oldScene = activeScene;
+            sceneUnloaded?.Invoke(oldScene);
+            activeScene = new Scene { name = "Main" };
+            activeSceneChanged?.Invoke(oldScene, activeScene);
+        }
     }
 }
 
@@ -110,6 +139,7 @@ namespace UnityEngine.Events
 {
     public delegate void UnityAction();
     public delegate void UnityAction<T0>(T0 arg0);
+    public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1);
 
     public abstract class UnityEventBase { }
 
