@@ -131,7 +131,7 @@ namespace Melritec.Spaces.Clara
                     // DispatchSpeechSyncedCall, FlushUnsyncedSpeechCalls or FlushEndOfSpeechCalls.
                     switch (ClassifyTiming(fn))
                     {
-                        case Melritec.Spaces.ClaraContext.ClaraEventTriggerTiming.TranscriptRender:
+                        case Melritec.Spaces.ClaraContext.ClaraEventTriggerTiming.SpeechPosition:
                             deferredSpeechSyncedCalls.Add(fn);
                             break;
                         case Melritec.Spaces.ClaraContext.ClaraEventTriggerTiming.EndOfSpeech:
@@ -183,7 +183,7 @@ namespace Melritec.Spaces.Clara
                 bool isBubbleExempt = type == "campus" || type == "startroom";
                 return isBubbleExempt
                     ? Melritec.Spaces.ClaraContext.ClaraEventTriggerTiming.EndOfSpeech
-                    : Melritec.Spaces.ClaraContext.ClaraEventTriggerTiming.Immediate;
+                    : Melritec.Spaces.ClaraContext.ClaraEventTriggerTiming.Instant;
             }
 
             if (name == "trigger_event")
@@ -192,12 +192,12 @@ namespace Melritec.Spaces.Clara
                 // A known trigger supplies its own timing, which may be Immediate.
                 return trigger != null
                     ? trigger.TriggerTiming
-                    : Melritec.Spaces.ClaraContext.ClaraEventTriggerTiming.TranscriptRender;
+                    : Melritec.Spaces.ClaraContext.ClaraEventTriggerTiming.SpeechPosition;
             }
 
             if (IsVisibleActionFunction(name))
-                return Melritec.Spaces.ClaraContext.ClaraEventTriggerTiming.TranscriptRender;
-            return Melritec.Spaces.ClaraContext.ClaraEventTriggerTiming.Immediate;
+                return Melritec.Spaces.ClaraContext.ClaraEventTriggerTiming.SpeechPosition;
+            return Melritec.Spaces.ClaraContext.ClaraEventTriggerTiming.Instant;
         }
 
         /// <summary>
@@ -363,7 +363,7 @@ namespace Melritec.Spaces.Clara
             {
                 // Only calls that classify as TranscriptRender run; others in the text are ignored
                 // here.
-                if (ClassifyTiming(fn) == Melritec.Spaces.ClaraContext.ClaraEventTriggerTiming.TranscriptRender)
+                if (ClassifyTiming(fn) == Melritec.Spaces.ClaraContext.ClaraEventTriggerTiming.SpeechPosition)
                 {
                     spoken ??= new List<ClaraFunctionCall>();
                     spoken.Add(fn);

@@ -1,0 +1,114 @@
+using System;
+using System.Collections.Generic;
+using Melritec.Spaces.ClaraContext;
+using UnityEngine;
+
+namespace Melritec.Spaces.Clara
+{
+    /// <summary>
+    /// Sends the user's messages to the Clara gateway with the kept history and raises the
+    /// streamed reply as events. The kept history is also the conversation log.
+    /// </summary>
+    public class ClaraAIService : MonoBehaviour, IClaraConversationLogger
+    {
+        [Header("Debug")]
+        [SerializeField] private bool debugMode = false;
+
+        private readonly List<ChatMessage> history = new List<ChatMessage>();
+        private ClaraGatewayClient client;
+
+        public event Action<string> OnTokenReceived;
+        public event Action<string> OnResponseComplete;
+        public event Action<string> OnError;
+        public event Action<ClaraGatewayClient.GatewayLimitError> OnLimitReached;
+        public event Action OnMessageEnd;
+
+        public int MessageCount => history.Count;
+
+        /// <summary>
+        /// Sends one user message. A stationary Clara answers with her zone's context as system
+        /// prompt. On completion the message and the reply join the history.
+        /// </summary>
+        public void ProcessMessage(string message, ClaraRequestOrigin origin)
+        {
+            ClaraDebugLog.BeginTurn();
+
+            string systemPrompt = null;
+            if (origin == ClaraRequestOrigin.Stationary)
+            {
+                StationaryClaraZone zone = FindObjectOfType<StationaryClaraZone>();
+                systemPrompt = zone != null ? zone.StationaryContext : null;
+            }
+
+            StartCoroutine(GetClient().SendMessageStreaming(
+                message,
+                new List<ChatMessage>(history),
+                token => OnTokenReceived?.Invoke(token),
+                response =>
+                {
+                    AddUserMessage(message);
+                    AddAssistantMessage(response);
+                    OnResponseComplete?.Invoke(response);
+                },
+                error => OnError?.Invoke(error),
+                systemPrompt: systemPrompt,
+                onLimitReached: limit => OnLimitReached?.Invoke(limit),
+                onMessageEnd: () => OnMessageEnd?.Invoke()));
+        }
+
+        /// <summary>
+        /// Built on first use from the scene's gateway settings.
+        /// </summary>
+        private ClaraGatewayClient GetClient()
+        {
+            if (client != null)
+            {
+                return client;
+            }
+
+            IClaraGatewayConfig config = ClaraServiceLocator.FindByInterface<IClaraGatewayConfig>();
+            if (config == null)
+            {
+                Debug.LogWarning("[ClaraAIService] No IClaraGatewayConfig found in scene.");
+            }
+            client = new ClaraGatewayClient(
+                config?.ClaraGatewayUrl,
+                config?.ClaraGatewayApiKey,
+                ClaraUserIdentity.GetOrCreate(),
+                debugMode,
+                () => config?.SpacesBackendUrl,
+                () => config?.SpacesUserUuid);
+            return client;
+        }
+
+        public void LogClaraMessage(string content, bool fromPlayMaker = false)
+        {
+            AddAssistantMessage(content);
+        }
+
+        public void AddUserMessage(string content)
+        {
+            history.Add(new ChatMessage("user", content));
+        }
+
+        public void AddAssistantMessage(string content)
+        {
+            history.Add(new ChatMessage("assistant", content));
+        }
+
+        public ConversationHistoryMessage[] GetMessagesForAPI()
+        {
+            var messages = new ConversationHistoryMessage[history.Count];
+            for (int i = 0; i < history.Count; i++)
+            {
+                messages[i] = new ConversationHistoryMessage { Role = history[i].role, Content = history[i].content };
+            }
+            return messages;
+        }
+
+        public void ClearHistory()
+        {
+            history.Clear();
+        }
+    }
+}

@@ -1,0 +1,115 @@
+// The engine's part for the program: builds the Clara scene in code, steps frames in real time,
+// types each line of standard input into the chat field and presses send as a user would, and
+// prints what the chat window shows as it changes.
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Threading;
+using Melritec.Spaces.Clara;
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
+
+namespace Melritec.Spaces.Example
+{
+    public static class Program
+    {
+        private const float FrameSeconds = 0.02f;
+
+        private static readonly Dictionary<ClaraChatMessageUI, string> shown = new();
+        private static ClaraChatMessageUI openLine;
+
+        public static int Main()
+        {
+            string gatewayUrl = Environment.GetEnvironmentVariable("CLARA_GATEWAY_URL") ?? "http://127.0.0.1:8765";
+            string apiKey = Environment.GetEnvironmentVariable("CLARA_GATEWAY_API_KEY") ?? "dev-key";
+
+            var clara = new GameObject("Clara");
+            clara.SetActive(false);
+            var window = new GameObject("Chat Window");
+            window.transform.SetParent(clara.transform);
+            var input = new GameObject("Input").AddComponent<TMP_InputField>();
+            input.transform.SetParent(window.transform);
+            var send = new GameObject("Send").AddComponent<Button>();
+            send.transform.SetParent(window.transform);
+            var messages = new GameObject("Messages").transform;
+            messages.SetParent(window.transform);
+
+            var config = clara.AddComponent<ClaraGatewayConfig>();
+            EngineHost.SetField(config, "claraGatewayUrl", gatewayUrl);
+            EngineHost.SetField(config, "claraGatewayApiKey", apiKey);
+            var ai = clara.AddComponent<ClaraAIService>();
+            var chatUI = clara.AddComponent<ClaraChatUI>();
+            EngineHost.SetField(chatUI, "chatWindow", window);
+            EngineHost.SetField(chatUI, "inputField", input);
+            EngineHost.SetField(chatUI, "sendButton", send);
+            EngineHost.SetField(chatUI, "messageContainer", messages);
+            var manager = clara.AddComponent<ClaraChatManager>();
+            EngineHost.SetField(manager, "chatUI", chatUI);
+            EngineHost.SetField(manager, "aiService", ai);
+            clara.SetActive(true);
+
+            var lines = new BlockingCollection<string>();
+            new Thread(() =>
+            {
+                string line;
+                while ((line = Console.ReadLine()) != null) lines.Add(line);
+                lines.CompleteAdding();
+            }) { IsBackground = true }.Start();
+
+            Step();
+            manager.OpenChat();
+            while (true)
+            {
+                Step();
+                PrintChanges(messages);
+                if (!send.interactable || manager.IsConversationActive) continue;
+                if (lines.TryTake(out string next))
+                {
+                    input.text = next;
+                    send.onClick.Invoke();
+                }
+                else if (lines.IsCompleted)
+                {
+                    break;
+                }
+            }
+            if (openLine != null) Console.WriteLine();
+            return 0;
+        }
+
+        /// <summary>
+        /// One frame, then the rest of its time in real time.
+        /// </summary>
+        private static void Step()
+        {
+            EngineHost.Step(FrameSeconds);
+            Thread.Sleep(TimeSpan.FromSeconds(FrameSeconds));
+        }
+
+        /// <summary>
+        /// Prints each new bubble on its own line and a growing bubble's new text as it arrives.
+        /// </summary>
+        private static void PrintChanges(Transform messages)
+        {
+            foreach (Transform child in messages)
+            {
+                var bubble = child.GetComponent<ClaraChatMessageUI>();
+                string text = bubble.GetComponentInChildren<TMP_Text>().text;
+                bool known = shown.TryGetValue(bubble, out string before);
+                if (known && text == before) continue;
+                if (known && bubble == openLine && text.StartsWith(before))
+                {
+                    Console.Write(text.Substring(before.Length));
+                }
+                else
+                {
+                    if (openLine != null) Console.WriteLine();
+                    Console.Write($"{(bubble.name == "User Message" ? "You" : "Clara")}: {text}");
+                    openLine = bubble;
+                }
+                shown[bubble] = text;
+            }
+        }
+    }
+}
