@@ -10,22 +10,18 @@ namespace Melritec.Spaces.Clara
     {
         [SerializeField] private TextMeshProUGUI messageText;
 
-        private void Awake()
+        /// <summary>
+        /// Shows the message, headed by its sender's name when it carries one. A bubble built in
+        /// code gets its own text element here.
+        /// </summary>
+        public void Setup(ClaraChatMessage message)
         {
-            // A bubble built in code gets its own text element.
             if (messageText == null)
             {
                 var textObject = new GameObject("Text");
                 textObject.transform.SetParent(transform, false);
                 messageText = textObject.AddComponent<TextMeshProUGUI>();
             }
-        }
-
-        /// <summary>
-        /// Shows the message, headed by its sender's name when it carries one.
-        /// </summary>
-        public void Setup(ClaraChatMessage message)
-        {
             SetText(string.IsNullOrEmpty(message.SenderName) ? message.Content : $"{message.SenderName}: {message.Content}");
         }
 
