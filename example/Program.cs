@@ -1,11 +1,12 @@
 // The engine's part for the program: builds the Clara scene in code, steps frames in real time,
 // types each line of standard input into the chat field and presses send as a user would, and
-// prints what the chat window shows as it changes.
+// prints what the chat window shows as it changes and each sentence Clara starts to speak.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Threading;
 using Melritec.Spaces.Clara;
+using Melritec.Spaces.Clara.TTS;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -18,6 +19,7 @@ namespace Melritec.Spaces.Example
 
         private static readonly Dictionary<ClaraChatMessageUI, string> shown = new();
         private static ClaraChatMessageUI openLine;
+        private static bool lineOpen;
 
         public static int Main()
         {
@@ -39,6 +41,8 @@ namespace Melritec.Spaces.Example
             EngineHost.SetField(config, "claraGatewayUrl", gatewayUrl);
             EngineHost.SetField(config, "claraGatewayApiKey", apiKey);
             var ai = clara.AddComponent<ClaraAIService>();
+            var voice = clara.AddComponent<ClaraTTSService>();
+            voice.OnSentencePlaybackStarted += sentence => PrintLine($"(Clara speaks) {sentence}");
             var chatUI = clara.AddComponent<ClaraChatUI>();
             EngineHost.SetField(chatUI, "chatWindow", window);
             EngineHost.SetField(chatUI, "inputField", input);
@@ -74,7 +78,7 @@ namespace Melritec.Spaces.Example
                     break;
                 }
             }
-            if (openLine != null) Console.WriteLine();
+            if (lineOpen) Console.WriteLine();
             return 0;
         }
 
@@ -85,6 +89,17 @@ namespace Melritec.Spaces.Example
         {
             EngineHost.Step(FrameSeconds);
             Thread.Sleep(TimeSpan.FromSeconds(FrameSeconds));
+        }
+
+        /// <summary>
+        /// Starts a new line; a bubble still growing continues on it.
+        /// </summary>
+        private static void PrintLine(string text)
+        {
+            if (lineOpen) Console.WriteLine();
+            Console.Write(text);
+            lineOpen = true;
+            openLine = null;
         }
 
         /// <summary>
@@ -104,8 +119,7 @@ namespace Melritec.Spaces.Example
                 }
                 else
                 {
-                    if (openLine != null) Console.WriteLine();
-                    Console.Write($"{(bubble.name == "User Message" ? "You" : "Clara")}: {text}");
+                    PrintLine($"{(bubble.name == "User Message" ? "You" : "Clara")}: {text}");
                     openLine = bubble;
                 }
                 shown[bubble] = text;

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Melritec.Spaces.Clara.TTS;
 using Melritec.Spaces.ClaraContext;
 using UnityEngine;
 
@@ -27,7 +28,8 @@ namespace Melritec.Spaces.Clara
 
         /// <summary>
         /// Sends one user message. A stationary Clara answers with her zone's context as system
-        /// prompt. On completion the message and the reply join the history.
+        /// prompt; with Clara's voice in the scene the reply comes with its speech. On completion
+        /// the message and the reply join the history.
         /// </summary>
         public void ProcessMessage(string message, ClaraRequestOrigin origin)
         {
@@ -40,7 +42,9 @@ namespace Melritec.Spaces.Clara
                 systemPrompt = zone != null ? zone.StationaryContext : null;
             }
 
-            StartCoroutine(GetClient().SendMessageStreaming(
+            ClaraTTSService voice = FindObjectOfType<ClaraTTSService>();
+            client ??= CreateGatewayClient(debugMode);
+            StartCoroutine(client.SendMessageStreaming(
                 message,
                 new List<ChatMessage>(history),
                 token => OnTokenReceived?.Invoke(token),
@@ -51,34 +55,30 @@ namespace Melritec.Spaces.Clara
                     OnResponseComplete?.Invoke(response);
                 },
                 error => OnError?.Invoke(error),
+                ttsEnabled: voice != null,
+                onAudioChunk: voice != null ? voice.QueueAudioChunk : null,
                 systemPrompt: systemPrompt,
                 onLimitReached: limit => OnLimitReached?.Invoke(limit),
                 onMessageEnd: () => OnMessageEnd?.Invoke()));
         }
 
         /// <summary>
-        /// Built on first use from the scene's gateway settings.
+        /// A gateway client from the scene's gateway settings.
         /// </summary>
-        private ClaraGatewayClient GetClient()
+        internal static ClaraGatewayClient CreateGatewayClient(bool debugMode)
         {
-            if (client != null)
-            {
-                return client;
-            }
-
             IClaraGatewayConfig config = ClaraServiceLocator.FindByInterface<IClaraGatewayConfig>();
             if (config == null)
             {
                 Debug.LogWarning("[ClaraAIService] No IClaraGatewayConfig found in scene.");
             }
-            client = new ClaraGatewayClient(
+            return new ClaraGatewayClient(
                 config?.ClaraGatewayUrl,
                 config?.ClaraGatewayApiKey,
                 ClaraUserIdentity.GetOrCreate(),
                 debugMode,
                 () => config?.SpacesBackendUrl,
                 () => config?.SpacesUserUuid);
-            return client;
         }
 
         public void LogClaraMessage(string content, bool fromPlayMaker = false)

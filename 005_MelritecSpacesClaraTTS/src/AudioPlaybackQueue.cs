@@ -45,6 +45,7 @@ namespace Melritec.Spaces.Clara.TTS
         /// so clips added mid-playback join the running loop.
         /// </summary>
         private bool isPlaying = false;
+        private bool isPaused = false;
         private bool debugMode = false;
         /// <summary>
         /// Kept for logging only; no method here refuses to skip a clip because this is false.
@@ -144,7 +145,7 @@ namespace Melritec.Spaces.Clara.TTS
                 audioSource.Play();
 
                 // Wait for clip to finish
-                while (audioSource.isPlaying)
+                while (audioSource.isPlaying || isPaused)
                 {
                     // Polls once per frame, so finish notifications can lag the real end of the
                     // audio by up to one frame.
@@ -320,6 +321,7 @@ namespace Melritec.Spaces.Clara.TTS
             if (audioSource != null)
             {
                 audioSource.Pause();
+                isPaused = true;
                 Log("Paused");
             }
         }
@@ -332,6 +334,7 @@ namespace Melritec.Spaces.Clara.TTS
             if (audioSource != null)
             {
                 audioSource.UnPause();
+                isPaused = false;
                 Log("Resumed");
             }
         }
