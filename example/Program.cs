@@ -7,6 +7,7 @@ using System.Collections.Generic;
 using System.Threading;
 using Melritec.Spaces.Clara;
 using Melritec.Spaces.Clara.TTS;
+using Melritec.Spaces.ClaraContext;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -51,7 +52,32 @@ namespace Melritec.Spaces.Example
             var manager = clara.AddComponent<ClaraChatManager>();
             EngineHost.SetField(manager, "chatUI", chatUI);
             EngineHost.SetField(manager, "aiService", ai);
+            clara.AddComponent<ClaraFunctionExecutor>();
+            clara.AddComponent<ClaraContextAggregator>();
+            clara.AddComponent<ClaraStepTracker>();
             clara.SetActive(true);
+
+            var lab = new GameObject("Lab");
+            lab.SetActive(false);
+            var lecture = new ClaraLectureContext();
+            EngineHost.SetField(lecture, "title", "Titration");
+            EngineHost.SetField(lecture, "description", "Measure an acid's concentration drop by drop.");
+            var workspace = ScriptableObject.CreateInstance<ClaraWorkspaceContext>();
+            EngineHost.SetField(workspace, "workspaceName", "Chemistry Lab");
+            EngineHost.SetField(workspace, "workspaceDescription", "A lab with one bench and a light switch.");
+            EngineHost.SetField(workspace, "lectures", new List<ClaraLectureContext> { lecture });
+            var holder = lab.AddComponent<ClaraWorkspaceContextHolder>();
+            EngineHost.SetField(holder, "workspaceContext", workspace);
+            var bench = lab.AddComponent<ClaraContextProvider>();
+            EngineHost.SetField(bench, "displayName", "Lab Bench");
+            EngineHost.SetField(bench, "description", "A bench with a burette and a beaker.");
+            var lightSwitch = lab.AddComponent<ClaraEventTrigger>();
+            EngineHost.SetField(lightSwitch, "eventName", "Light Switch");
+            EngineHost.SetField(lightSwitch, "description", "Turns the lab light on.");
+            EngineHost.SetField(lightSwitch, "activeInContext", true);
+            ClaraEventTrigger.OnEventTriggered += id => PrintLine($"(event fired) {id}");
+            lab.SetActive(true);
+            holder.Activate();
 
             var lines = new BlockingCollection<string>();
             new Thread(() =>

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Melritec.Spaces.Clara.TTS;
 using Melritec.Spaces.ClaraContext;
 using UnityEngine;
@@ -42,15 +43,52 @@ namespace Melritec.Spaces.Clara
                 systemPrompt = zone != null ? zone.StationaryContext : null;
             }
 
+            Send(message, new List<ChatMessage>(history), systemPrompt, null, true);
+        }
+
+        /// <summary>
+        /// Sends a scripted speech as a turn: the instruction is the system prompt unless Clara's
+        /// own prompt is asked for; the runtime context holds only the chosen layers; the history
+        /// goes with it only for OwnHistory. The reply joins the history either way.
+        /// </summary>
+        public void ProcessScriptedSpeech(ClaraScriptedSpeechRequest request)
+        {
+            ClaraDebugLog.BeginTurn();
+
+            var parts = new List<string>();
+            if (request.IncludeDefaultSystemPrompt)
+            {
+                parts.Add(request.Instruction);
+            }
+            parts.AddRange(new[] { request.DynamicData, request.NpcConversationsContext }.Where(p => !string.IsNullOrEmpty(p)));
+            string message = parts.Count > 0 ? string.Join("\n\n", parts) : request.Instruction;
+
+            ClaraContextAggregator aggregator = FindObjectOfType<ClaraContextAggregator>();
+            string runtimeContext = aggregator != null ? aggregator.BuildRuntimeContext(request.Layers) : string.Empty;
+            bool ownHistory = request.Layers.HasFlag(ClaraScriptedContextLayers.OwnHistory);
+
+            Send(message, ownHistory ? new List<ChatMessage>(history) : new List<ChatMessage>(),
+                request.IncludeDefaultSystemPrompt ? null : request.Instruction, runtimeContext, false);
+        }
+
+        /// <summary>
+        /// Streams one turn from the gateway, with speech when Clara's voice is in the scene. On
+        /// completion the reply (and, when asked, the message) joins the history.
+        /// </summary>
+        private void Send(string message, List<ChatMessage> sentHistory, string systemPrompt, string runtimeContextOverride, bool keepMessage)
+        {
             ClaraTTSService voice = FindObjectOfType<ClaraTTSService>();
             client ??= CreateGatewayClient(debugMode);
             StartCoroutine(client.SendMessageStreaming(
                 message,
-                new List<ChatMessage>(history),
+                sentHistory,
                 token => OnTokenReceived?.Invoke(token),
                 response =>
                 {
-                    AddUserMessage(message);
+                    if (keepMessage)
+                    {
+                        AddUserMessage(message);
+                    }
                     AddAssistantMessage(response);
                     OnResponseComplete?.Invoke(response);
                 },
@@ -58,6 +96,7 @@ namespace Melritec.Spaces.Clara
                 ttsEnabled: voice != null,
                 onAudioChunk: voice != null ? voice.QueueAudioChunk : null,
                 systemPrompt: systemPrompt,
+                runtimeContextOverride: runtimeContextOverride,
                 onLimitReached: limit => OnLimitReached?.Invoke(limit),
                 onMessageEnd: () => OnMessageEnd?.Invoke()));
         }

@@ -4,7 +4,7 @@ using UnityEngine;
 using Melritec.Spaces.ClaraContext;
 
 namespace Melritec.Spaces.Clara {
-	public class ClaraChatManager : MonoBehaviour, IClaraChatDisplay, IClaraConversationState {
+	public class ClaraChatManager : MonoBehaviour, IClaraChatDisplay, IClaraConversationState, IClaraScriptedSpeechService {
 		[Header("Welcome Message")]
 		[SerializeField] private bool showWelcomeMessage = true;
 
@@ -341,6 +341,22 @@ namespace Melritec.Spaces.Clara {
 			ClaraChatMessageUI ui = AddClaraMessage(string.Empty);
 			streaming.AttachBubble(ui);
 			return ui;
+		}
+
+		/// <summary>
+		/// A scripted speech is a turn of its own: Clara answers the instruction in a streamed
+		/// message, as she answers a user message.
+		/// </summary>
+		public void Speak(ClaraScriptedSpeechRequest request) {
+			if (aiService == null) {
+				Debug.LogWarning("[ClaraChatManager] No ClaraAIService assigned; scripted speech dropped.");
+				return;
+			}
+
+			turn.Start();
+			SetInputEnabled(false);
+			StartClaraStreamingMessage();
+			aiService.ProcessScriptedSpeech(request);
 		}
 
 		public void ShowNpcLimitMessage(string npcName, ClaraGatewayClient.GatewayLimitError limitError) {

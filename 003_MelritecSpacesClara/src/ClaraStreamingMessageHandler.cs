@@ -227,7 +227,7 @@ namespace Melritec.Spaces.Clara
         ///
         /// Returns null when nothing matches — caller defaults to TranscriptRender.
         /// </summary>
-        private static Melritec.Spaces.ClaraContext.ClaraEventTrigger ResolveTrigger(string targetId)
+        internal static Melritec.Spaces.ClaraContext.ClaraEventTrigger ResolveTrigger(string targetId)
         {
             if (string.IsNullOrEmpty(targetId)) return null;
 

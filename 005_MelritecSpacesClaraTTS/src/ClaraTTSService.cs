@@ -34,7 +34,7 @@ namespace Melritec.Spaces.Clara.TTS
             queue.Initialize(audioSource, config != null && config.DebugMode);
             queue.SetVolume(config != null ? config.Volume : 1f);
             queue.OnSentencePlaybackStarted += sentence => OnSentencePlaybackStarted?.Invoke(sentence);
-            queue.OnSentencePlaybackStartedWithMarks += ScheduleMarks;
+            queue.OnSentencePlaybackStartedWithMarks += ReleaseMarks;
             queue.OnQueueEmpty += () => OnSpeechComplete?.Invoke();
         }
 
@@ -51,11 +51,16 @@ namespace Melritec.Spaces.Clara.TTS
         }
 
         /// <summary>
-        /// Queues one sentence of Clara's streamed reply as a skippable clip with its marks.
+        /// Queues one sentence of Clara's streamed reply as a skippable clip with its marks; the
+        /// marks' calls are now scheduled with the voice.
         /// </summary>
         public void QueueAudioChunk(string base64Audio, string sentence, ClaraFunctionMark[] marks)
         {
             queue.Enqueue(CreateClip(base64Audio), true, sentence, marks);
+            foreach (ClaraFunctionMark mark in marks ?? Array.Empty<ClaraFunctionMark>())
+            {
+                OnSpeechSyncedCallScheduled?.Invoke(mark.FunctionCall);
+            }
         }
 
         public void SpeakText(string text, Action onComplete = null, Action<string> onError = null)
@@ -106,13 +111,12 @@ namespace Melritec.Spaces.Clara.TTS
         }
 
         /// <summary>
-        /// Each mark's call is scheduled when its sentence starts and ready at its time.
+        /// Each mark's call is ready when its time within the sentence is reached.
         /// </summary>
-        private void ScheduleMarks(string sentence, ClaraFunctionMark[] marks)
+        private void ReleaseMarks(string sentence, ClaraFunctionMark[] marks)
         {
             foreach (ClaraFunctionMark mark in marks)
             {
-                OnSpeechSyncedCallScheduled?.Invoke(mark.FunctionCall);
                 StartCoroutine(ReleaseAt(mark));
             }
         }

@@ -367,10 +367,12 @@ namespace Melritec.Spaces.Gateway
             return $"I have {historyCount} earlier {noun}. You said: {chat.message}";
         }
 
-        /// <summary>Clara's second message, when runtime context came: its parts and their sizes.</summary>
+        /// <summary>Clara's second message, when a system prompt or runtime context came: its parts and their sizes.</summary>
         private static string BuildContextMessage(ChatRequest chat)
         {
             var parts = new List<string>();
+            AddContextPart(parts, "system_prompt", chat.system_prompt);
+            AddContextPart(parts, "runtime_context", chat.runtime_context);
             AddContextPart(parts, "world", chat.world);
             AddContextPart(parts, "situation", chat.situation);
             AddContextPart(parts, "local_function_tools", chat.local_function_tools);
@@ -591,6 +593,8 @@ namespace Melritec.Spaces.Gateway
             public string message;
             public HistoryMessage[] history;
             public bool tts_enabled;
+            public string system_prompt;
+            public string runtime_context;
             public string world;
             public string situation;
             public string local_function_tools;

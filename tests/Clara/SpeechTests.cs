@@ -60,6 +60,7 @@ namespace Spaces.Tests.Clara
             var done = new List<string>();
 
             voice.SpeakText("Welcome to the lab.", () => done.Add("text"));
+            RunUntil(() => spoken.Count == 1);
             voice.QueueSpeechClip("Mind the step.", true, true, () => done.Add("clip"));
             Assert.True(Manager.IsChatOpen);
             Assert.Equal("Speech Clip: Mind the step.", Shown[^1]);

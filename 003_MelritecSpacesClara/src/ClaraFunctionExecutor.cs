@@ -1,0 +1,122 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Melritec.Spaces.ClaraContext;
+using UnityEngine;
+
+namespace Melritec.Spaces.Clara
+{
+    /// <summary>
+    /// Runs the function calls in Clara's replies in the scene: events, pointing, her avatar's
+    /// animations and screenshots.
+    /// </summary>
+    public class ClaraFunctionExecutor : MonoBehaviour, IClaraFunctionExecutor
+    {
+        [Header("Avatar")]
+        [SerializeField] private Animator avatarAnimator;
+        [SerializeField] private string stopAnimationTrigger = "Idle";
+
+        [Header("Debug")]
+        [SerializeField] private bool debugMode = false;
+
+        private bool isAnimating;
+
+        public void ExecuteAll(IEnumerable<ClaraFunctionCall> functions)
+        {
+            foreach (ClaraFunctionCall function in functions.ToList())
+            {
+                Execute(function);
+            }
+        }
+
+        public void Execute(ClaraFunctionCall function)
+        {
+            Log($"Executing {function}");
+            switch (function.FunctionName?.ToLowerInvariant())
+            {
+                case ClaraFunctionNames.TriggerEvent:
+                    TriggerEvent(function);
+                    break;
+                case ClaraFunctionNames.Animate:
+                    Animate(function.GetParameter("name"));
+                    break;
+                case ClaraFunctionNames.StopAnimation:
+                    StopAnimation();
+                    break;
+                case ClaraFunctionNames.TakeScreenshot:
+                    TakeScreenshot();
+                    break;
+                default:
+                    Debug.LogWarning($"[ClaraFunctionExecutor] Unknown function '{function.FunctionName}'.");
+                    break;
+            }
+        }
+
+        /// <summary>
+        /// Ends what is still running.
+        /// </summary>
+        public void StopAll()
+        {
+            if (isAnimating)
+            {
+                StopAnimation();
+            }
+        }
+
+        /// <summary>
+        /// Fires the event trigger the call names, matched as the streaming handler matches it.
+        /// </summary>
+        private static void TriggerEvent(ClaraFunctionCall function)
+        {
+            string target = function.GetParameter("target");
+            ClaraEventTrigger trigger = ClaraStreamingMessageHandler.ResolveTrigger(target);
+            if (trigger == null)
+            {
+                Debug.LogWarning($"[ClaraFunctionExecutor] No active event trigger matches '{target}'.");
+                return;
+            }
+            trigger.Trigger(function.GetParameter("value"));
+        }
+
+        private void Animate(string animation)
+        {
+            if (avatarAnimator == null || string.IsNullOrEmpty(animation))
+            {
+                return;
+            }
+            avatarAnimator.SetTrigger(animation);
+            isAnimating = true;
+        }
+
+        private void StopAnimation()
+        {
+            if (avatarAnimator == null)
+            {
+                return;
+            }
+            avatarAnimator.SetTrigger(stopAnimationTrigger);
+            isAnimating = false;
+        }
+
+        /// <summary>
+        /// Saves a screenshot under the app's data folder.
+        /// </summary>
+        private static void TakeScreenshot()
+        {
+            string folder = Path.Combine(Application.persistentDataPath, "Screenshots");
+            Directory.CreateDirectory(folder);
+            string file = Path.Combine(folder, $"clara_{DateTime.Now:yyyyMMdd_HHmmss_fff}.png");
+            ScreenCapture.CaptureScreenshot(file);
+            Debug.Log($"[ClaraFunctionExecutor] Screenshot saved: {file}");
+        }
+
+        private void Log(string message)
+        {
+            if (debugMode)
+            {
+                Debug.Log($"[ClaraFunctionExecutor] {message}");
+            }
+        }
+    }
+}
