@@ -130,7 +130,7 @@ namespace Melritec.Spaces.Clara.TTS
         /// <summary>
         /// Reads a 16-bit PCM WAV into a clip.
         /// </summary>
-        private static AudioClip CreateClip(string base64Wav)
+        internal static AudioClip CreateClip(string base64Wav)
         {
             byte[] wav = Convert.FromBase64String(base64Wav);
             int channels = 1;
