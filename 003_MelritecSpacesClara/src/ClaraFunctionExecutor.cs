@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Melritec.Spaces.ClaraContext;
+using Pritatec;
 using UnityEngine;
 
 namespace Melritec.Spaces.Clara
@@ -21,6 +22,7 @@ namespace Melritec.Spaces.Clara
         [SerializeField] private bool debugMode = false;
 
         private bool isAnimating;
+        private readonly List<HighlightController> marked = new List<HighlightController>();
 
         public void ExecuteAll(IEnumerable<ClaraFunctionCall> functions)
         {
@@ -37,6 +39,13 @@ namespace Melritec.Spaces.Clara
             {
                 case ClaraFunctionNames.TriggerEvent:
                     TriggerEvent(function);
+                    break;
+                case ClaraFunctionNames.Point:
+                    Point(function.GetParameter("target"));
+                    break;
+                case ClaraFunctionNames.StopPoint:
+                case ClaraFunctionNames.StopPointAlias:
+                    StopPoint(function.GetParameter("target"));
                     break;
                 case ClaraFunctionNames.Animate:
                     Animate(function.GetParameter("name"));
@@ -58,6 +67,11 @@ namespace Melritec.Spaces.Clara
         /// </summary>
         public void StopAll()
         {
+            foreach (HighlightController highlight in marked.Where(h => h != null))
+            {
+                highlight.UnmarkObject();
+            }
+            marked.Clear();
             if (isAnimating)
             {
                 StopAnimation();
@@ -77,6 +91,45 @@ namespace Melritec.Spaces.Clara
                 return;
             }
             trigger.Trigger(function.GetParameter("value"));
+        }
+
+        /// <summary>
+        /// Marks the object of the context provider the call names, where it has a highlight.
+        /// </summary>
+        private void Point(string target)
+        {
+            HighlightController highlight = FindHighlight(target);
+            if (highlight == null)
+            {
+                return;
+            }
+            highlight.MarkObject();
+            if (!marked.Contains(highlight))
+            {
+                marked.Add(highlight);
+            }
+        }
+
+        private void StopPoint(string target)
+        {
+            HighlightController highlight = FindHighlight(target);
+            if (highlight == null)
+            {
+                return;
+            }
+            highlight.UnmarkObject();
+            marked.Remove(highlight);
+        }
+
+        private static HighlightController FindHighlight(string target)
+        {
+            ClaraContextProvider provider = FindObjectsOfType<ClaraContextProvider>().FirstOrDefault(p => p.TargetId == target);
+            if (provider == null)
+            {
+                Debug.LogWarning($"[ClaraFunctionExecutor] No context provider has the ID '{target}'.");
+                return null;
+            }
+            return provider.GetComponentInParent<HighlightController>();
         }
 
         private void Animate(string animation)

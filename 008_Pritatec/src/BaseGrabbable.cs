@@ -57,7 +57,7 @@ namespace Pritatec
         }
 
 
-        public virtual void OnGrab(SYLERIX_Controller controller)
+        public virtual void OnGrab(SWX_Controller controller)
         {
             // A non-interactable object ignores the grab, raises no events and stays ungrabbed.
             if (!IsInteractable)
@@ -81,7 +81,7 @@ namespace Pritatec
                 IsHovered = false;
                 // The interactor is cleared before the events are raised, so handlers see the
                 // object already released, while still receiving the controller that held it.
-                SYLERIX_Controller lastInteractor = interactor;
+                SWX_Controller lastInteractor = interactor;
                 interactor = null;
                 OnReleased?.Invoke(lastInteractor, this);
                 OnReleasedEvent?.Invoke();

@@ -217,7 +217,7 @@ namespace Pritatec
         /// All four events share this handler, because the effect shown is worked out again from
         /// the current state each time and never from the event that fired.
         /// </summary>
-        private void UpdateListener(SYLERIX_Controller controller, Interactable interactable)
+        private void UpdateListener(SWX_Controller controller, Interactable interactable)
         {
             UpdateEffect();
         }

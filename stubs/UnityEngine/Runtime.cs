@@ -97,14 +97,6 @@ namespace UnityEngine
         public static void DrawWireSphere(Vector3 center, float radius) { }
         public static void DrawSphere(Vector3 center, float radius) { }
     }
-
-    /// <summary>Rendering is plain data: nothing is drawn.</summary>
-    public class Renderer : Component
-    {
-        public bool enabled { get; set; } = true;
-    }
-
-    public class SkinnedMeshRenderer : Renderer { }
 }
 
 namespace UnityEngine.SceneManagement

@@ -14,10 +14,32 @@ namespace UnityEngine
         public bool interactable { get; set; } = true;
     }
 
-    /// <summary>A transform laid out in a UI rectangle; only its offsets are kept.</summary>
+    /// <summary>A transform laid out in a UI rectangle; only its size and offsets are kept.</summary>
     public class RectTransform : Transform
     {
         public Vector2 offsetMax { get; set; }
+
+        public Vector2 sizeDelta { get; set; }
+
+        /// <summary>The rectangle of sizeDelta's width and height, centred on the pivot.</summary>
+        public Rect rect => new Rect(-sizeDelta.x * 0.5f, -sizeDelta.y * 0.5f, sizeDelta.x, sizeDelta.y);
+    }
+
+    /// <summary>Where a canvas is drawn.</summary>
+    public enum RenderMode
+    {
+        ScreenSpaceOverlay,
+        ScreenSpaceCamera,
+        WorldSpace,
+    }
+
+    /// <summary>The root of a UI subtree; nothing is drawn or laid out.</summary>
+    public class Canvas : Behaviour
+    {
+        public RenderMode renderMode { get; set; } = RenderMode.ScreenSpaceOverlay;
+
+        /// <summary>Nothing is laid out, so there is nothing to bring up to date.</summary>
+        public static void ForceUpdateCanvases() { }
     }
 }
 
@@ -42,6 +64,16 @@ namespace UnityEngine.UI
     public class Toggle : Selectable
     {
         public bool isOn { get; set; }
+    }
+
+    /// <summary>A UI picture: a sprite with a tint.</summary>
+    public class Image : Behaviour
+    {
+        public Color color { get; set; } = Color.white;
+
+        public Sprite sprite { get; set; }
+
+        public RectTransform rectTransform => GetComponent<RectTransform>();
     }
 
     /// <summary>A scrolled view; only its scroll position is kept (0 is the bottom).</summary>
