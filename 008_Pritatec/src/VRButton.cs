@@ -137,6 +137,7 @@ namespace Pritatec
 			m_FarClickOwner = null;
 			m_FarHoverCount = 0;
 			StopAllCoroutines();
+			springBehaviourRoutine = null;
 			ToDisabledColorAndSprite();
 		}
 
