@@ -111,6 +111,15 @@ namespace UnityEngine
 
         public static Quaternion Inverse(Quaternion q) => new(-q.x, -q.y, -q.z, q.w);
 
+        /// <summary>A rotation of the given degrees about the axis.</summary>
+        public static Quaternion AngleAxis(float angle, Vector3 axis)
+        {
+            var half = angle * MathF.PI / 360f;
+            var n = axis / axis.magnitude;
+            var s = MathF.Sin(half);
+            return new Quaternion(n.x * s, n.y * s, n.z * s, MathF.Cos(half));
+        }
+
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:F5}, {1:F5}, {2:F5}, {3:F5})", x, y, z, w);
     }
 
