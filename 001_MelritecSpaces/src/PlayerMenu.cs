@@ -9,7 +9,6 @@ using Melritec.Spaces.Utils;
 using Melritec.Spaces.Platform.SpacesPlatformClient;
 using Melritec.Spaces.Platform;
 using Melritec.Spaces.Customization;
-using Melritec.Spaces.Audio;
 using Melritec.Spaces.PlayerRig;
 using TMPro;
 

@@ -1,5 +1,4 @@
 using UnityEngine;
-using Melritec.Spaces.MobileControls;
 using Melritec.Spaces.PlayerMovement;
 using Pritatec.Teleporter;
 using global::Spaces.Common;

@@ -53,6 +53,9 @@ namespace Melritec.Spaces.Clara
                 case ClaraFunctionNames.StopAnimation:
                     StopAnimation();
                     break;
+                case ClaraFunctionNames.EnterSpace:
+                    EnterSpace(function.GetParameter("type"));
+                    break;
                 case ClaraFunctionNames.TakeScreenshot:
                     TakeScreenshot();
                     break;
@@ -150,6 +153,25 @@ namespace Melritec.Spaces.Clara
             }
             avatarAnimator.SetTrigger(stopAnimationTrigger);
             isAnimating = false;
+        }
+
+        /// <summary>
+        /// Goes to the start room once the app's room controller is there.
+        /// </summary>
+        private static void EnterSpace(string type)
+        {
+            if (!string.Equals(type?.Trim(), "startRoom", StringComparison.OrdinalIgnoreCase))
+            {
+                Debug.LogWarning($"[ClaraFunctionExecutor] Unknown space type '{type}'.");
+                return;
+            }
+            RoomController rooms = FindObjectOfType<RoomController>(true);
+            if (rooms == null)
+            {
+                Debug.LogWarning("[ClaraFunctionExecutor] No RoomController to go to the start room.");
+                return;
+            }
+            rooms.GotoStartroom(false);
         }
 
         /// <summary>

@@ -48,6 +48,8 @@ namespace Melritec.Spaces.Gateway
         private readonly int windowSeconds;
         private readonly Dictionary<string, UsageWindow> usageByUser = new Dictionary<string, UsageWindow>();
         private readonly object usageLock = new object();
+        private readonly Dictionary<string, JsonElement> workspaces = new Dictionary<string, JsonElement>();
+        private const string WorkspacesPath = "/workspaces/";
         private HttpListener listener;
         private Task acceptLoop;
 
@@ -215,6 +217,10 @@ namespace Melritec.Spaces.Gateway
                 {
                     await HandleTtsAsync(request, response).ConfigureAwait(false);
                 }
+                else if (request.Url.AbsolutePath.StartsWith(WorkspacesPath) && (request.HttpMethod == "GET" || request.HttpMethod == "PUT"))
+                {
+                    await HandleWorkspaceAsync(request, response, request.Url.AbsolutePath.Substring(WorkspacesPath.Length)).ConfigureAwait(false);
+                }
                 else
                 {
                     await WriteJsonAsync(response, 404, new { error = $"Unknown route: {route}" }).ConfigureAwait(false);
@@ -333,6 +339,48 @@ namespace Melritec.Spaces.Gateway
                     }
                 }
                 await WriteEventAsync(stream, "audio_complete", new { }).ConfigureAwait(false);
+            }
+        }
+
+        /// <summary>
+        /// The Spaces backend's workspaces: PUT stores the message it is sent under the
+        /// workspace's identifier, GET answers with what was stored.
+        /// </summary>
+        private async Task HandleWorkspaceAsync(HttpListenerRequest request, HttpListenerResponse response, string identifier)
+        {
+            if (request.HttpMethod == "PUT")
+            {
+                JsonElement message;
+                try
+                {
+                    message = (await ReadJsonAsync<JsonDocument>(request).ConfigureAwait(false)).RootElement.Clone();
+                }
+                catch (JsonException e)
+                {
+                    await WriteJsonAsync(response, 400, new { error = $"Malformed JSON: {e.Message}" }).ConfigureAwait(false);
+                    return;
+                }
+                lock (workspaces)
+                {
+                    workspaces[identifier] = message;
+                }
+                await WriteJsonAsync(response, 200, message).ConfigureAwait(false);
+                return;
+            }
+
+            JsonElement stored;
+            bool found;
+            lock (workspaces)
+            {
+                found = workspaces.TryGetValue(identifier, out stored);
+            }
+            if (found)
+            {
+                await WriteJsonAsync(response, 200, stored).ConfigureAwait(false);
+            }
+            else
+            {
+                await WriteJsonAsync(response, 404, new { error = $"Unknown workspace: {identifier}" }).ConfigureAwait(false);
             }
         }
 

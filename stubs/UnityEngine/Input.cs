@@ -9,6 +9,14 @@ namespace UnityEngine
     /// is pressed above 0.5; it went down (or up) in the first frame it is seen pressed (or
     /// released) after a frame it was not.
     /// </summary>
+    /// <summary>The keys the scripts ask for.</summary>
+    public enum KeyCode
+    {
+        None,
+        Tab,
+        Escape,
+    }
+
     public static class Input
     {
         private static readonly Dictionary<string, float> current = new();
@@ -27,6 +35,10 @@ namespace UnityEngine
         /// <summary>Whether the mouse button went up this frame.</summary>
         public static bool GetMouseButtonUp(int button) =>
             !IsPressed(current, MouseButton(button)) && IsPressed(previous, MouseButton(button));
+
+        /// <summary>Whether the key ("key Tab", "key Escape", ...) went down this frame.</summary>
+        public static bool GetKeyDown(KeyCode key) =>
+            IsPressed(current, "key " + key) && !IsPressed(previous, "key " + key);
 
         /// <summary>The control's current value, 0 when never set.</summary>
         internal static float GetValue(string control) => current.TryGetValue(control, out var value) ? value : 0f;

@@ -4,6 +4,7 @@ using System.Globalization;
 
 namespace UnityEngine
 {
+    [Serializable]
     public struct Vector2
     {
         public float x;
@@ -21,6 +22,7 @@ namespace UnityEngine
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:F2}, {1:F2})", x, y);
     }
 
+    [Serializable]
     public struct Vector3
     {
         public float x;
@@ -80,6 +82,7 @@ namespace UnityEngine
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:F2}, {1:F2}, {2:F2})", x, y, z);
     }
 
+    [Serializable]
     public struct Quaternion
     {
         public float x;
@@ -111,6 +114,14 @@ namespace UnityEngine
 
         public static Quaternion Inverse(Quaternion q) => new(-q.x, -q.y, -q.z, q.w);
 
+        /// <summary>The rotation that turns forward to the direction, keeping up as near up as it can.</summary>
+        public static Quaternion LookRotation(Vector3 forward)
+        {
+            float yaw = MathF.Atan2(forward.x, forward.z) * 180f / MathF.PI;
+            float pitch = -MathF.Atan2(forward.y, MathF.Sqrt(forward.x * forward.x + forward.z * forward.z)) * 180f / MathF.PI;
+            return AngleAxis(yaw, Vector3.up) * AngleAxis(pitch, Vector3.right);
+        }
+
         /// <summary>A rotation of the given degrees about the axis.</summary>
         public static Quaternion AngleAxis(float angle, Vector3 axis)
         {
@@ -123,6 +134,7 @@ namespace UnityEngine
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:F5}, {1:F5}, {2:F5}, {3:F5})", x, y, z, w);
     }
 
+    [Serializable]
     public struct Color
     {
         public float r;
@@ -292,5 +304,28 @@ namespace UnityEngine
 
         public override string ToString() =>
             string.Format(CultureInfo.InvariantCulture, "(x:{0:F2}, y:{1:F2}, width:{2:F2}, height:{3:F2})", x, y, width, height);
+    }
+
+    /// <summary>A position and a rotation.</summary>
+    [Serializable]
+    public struct Pose
+    {
+        public Vector3 position;
+        public Quaternion rotation;
+
+        public Pose(Vector3 position, Quaternion rotation)
+        {
+            this.position = position;
+            this.rotation = rotation;
+        }
+    }
+
+    /// <summary>Random numbers.</summary>
+    public static class Random
+    {
+        private static readonly System.Random random = new();
+
+        /// <summary>A whole number from min up to, not including, max.</summary>
+        public static int Range(int min, int max) => max <= min ? min : random.Next(min, max);
     }
 }

@@ -22,6 +22,15 @@ namespace UnityEngine
 
         public void StopCoroutine(Coroutine routine) => routine?.Stop();
 
+        /// <summary>Calls the method by name after the given game time.</summary>
+        public void Invoke(string methodName, float time) => StartCoroutine(InvokeAfter(methodName, time));
+
+        private IEnumerator InvokeAfter(string methodName, float time)
+        {
+            yield return new WaitForSeconds(time);
+            EngineHost.SendMessage(this, methodName);
+        }
+
         public void StopAllCoroutines() => Coroutine.StopAll(this);
 
         /// <summary>Coroutines end when their object is deactivated; disabling the script alone keeps them.</summary>

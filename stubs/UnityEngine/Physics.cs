@@ -69,6 +69,9 @@ namespace UnityEngine
     }
 
     /// <summary>A physics body with mass 1: it keeps the velocities it is given; nothing moves it.</summary>
+    /// <summary>A capsule that moves a character; only its enabled state is used.</summary>
+    public class CharacterController : Collider { }
+
     public class Rigidbody : Component
     {
         public Vector3 velocity { get; set; } = Vector3.zero;

@@ -87,6 +87,9 @@ namespace UnityEngine
         /// <summary>Nothing is opened: the address is logged.</summary>
         public static void OpenURL(string url) => Debug.Log($"[Application] OpenURL {url}");
 
+        /// <summary>The host decides when the program ends; asking to quit is logged.</summary>
+        public static void Quit() => Debug.Log("[Application] Quit");
+
         internal static void RaiseLog(string text, LogType type) => logMessageReceived?.Invoke(text, string.Empty, type);
     }
 
@@ -117,6 +120,18 @@ namespace UnityEngine.SceneManagement
         public static Scene GetActiveScene() => activeScene;
 
         /// <summary>Unloads the active scene and makes a fresh "Main" scene active in its place.</summary>
+        /// <summary>
+        /// Makes the named scene the active one. Objects stay, as the app's own objects do across
+        /// scenes; nothing is loaded from disk.
+        /// </summary>
+        public static void LoadScene(string sceneName)
+        {
+            var oldScene = activeScene;
+            sceneUnloaded?.Invoke(oldScene);
+            activeScene = new Scene { name = sceneName };
+            activeSceneChanged?.Invoke(oldScene, activeScene);
+        }
+
         internal static void UnloadActiveScene()
         {
             var oldScene = activeScene;

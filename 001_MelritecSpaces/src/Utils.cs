@@ -1,0 +1,39 @@
+using Spaces.Common;
+using UnityEngine;
+
+namespace Melritec.Spaces.Utils
+{
+    /// <summary>
+    /// The app's hotkeys: the player menu opens and closes on its key, or on a VR controller's
+    /// menu buttons.
+    /// </summary>
+    public class HotkeyManager : SceneSingleton<HotkeyManager>
+    {
+        [SerializeField] private KeyCode playerMenuKey = KeyCode.Tab;
+        [SerializeField] private MainMenuUI mainMenu;
+
+        private PlayerMenu playerMenu;
+
+        public static MainMenuUI MainMenu => Instance != null ? Instance.mainMenu : null;
+
+        public void InitPlayerMenu(PlayerMenu menu)
+        {
+            playerMenu = menu;
+        }
+
+        private void Update()
+        {
+            if (playerMenu != null && (Input.GetKeyDown(playerMenuKey) || playerMenu.GetPlayerMenuDown))
+            {
+                playerMenu.ToggleMenu();
+            }
+        }
+    }
+
+    /// <summary>
+    /// Places a menu for the desktop rig, in place of the VR body lock.
+    /// </summary>
+    public class DesktopSolver : MonoBehaviour
+    {
+    }
+}
