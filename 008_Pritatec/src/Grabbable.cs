@@ -11,15 +11,19 @@ namespace Pritatec
         private Vector3 grabOffsetPosition;
         private Quaternion grabOffsetRotation;
 
+        /// <summary>
+        /// The colliders are set to trigger before the grab is announced, as they are restored
+        /// before the release is.
+        /// </summary>
         public override void OnGrab(SWX_Controller controller)
         {
-            base.OnGrab(controller);
-            if (!IsGrabbed)
+            if (!IsInteractable)
             {
                 return;
             }
-
             SaveColliderStatesAndSetTrigger();
+            base.OnGrab(controller);
+
             // The pose relative to the controller at the moment of the grab is kept while held.
             Transform held = connectedRigidbody.transform;
             Quaternion inverse = Quaternion.Inverse(controller.transform.rotation);

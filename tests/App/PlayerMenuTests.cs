@@ -3,6 +3,8 @@ using HoloToolkit.Unity;
 using Melritec.Spaces;
 using Melritec.Spaces.Clara;
 using Melritec.Spaces.Clara.Context;
+using Melritec.Spaces.Platform;
+using Melritec.Spaces.Platform.SpacesPlatformClient;
 using Melritec.Spaces.PlayerRig;
 using Melritec.Spaces.Utils;
 using Pritatec;
@@ -137,7 +139,9 @@ namespace Spaces.Tests.App
         public void InAWorkspaceTheButtonIsNamedAfterTheBackendsWorkspace()
         {
             BuildApp();
-            Object.FindObjectOfType<WorkspaceController>().SaveOnline();
+            var stored = false;
+            SpacesPlatformClient.instance.SaveWorkspace(new Workspace { identifier = "ws-1", name = "Team Board" }, _ => stored = true, null);
+            RunUntil(() => stored);
 
             Menu.Open();
             RunUntil(() => WorkspaceButton.gameObject.activeSelf);
