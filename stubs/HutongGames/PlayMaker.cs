@@ -94,12 +94,12 @@ namespace HutongGames.PlayMaker
         protected bool HasValue { get; set; }
     }
 
-    /// <summary>A bool value or variable.</summary>
-    public class FsmBool : NamedVariable
+    /// <summary>A value of the type, or a variable holding one.</summary>
+    public abstract class FsmVariable<T> : NamedVariable
     {
-        private bool value;
+        private T value;
 
-        public bool Value
+        public T Value
         {
             get => value;
             set
@@ -108,91 +108,26 @@ namespace HutongGames.PlayMaker
                 HasValue = true;
             }
         }
+    }
 
+    public class FsmBool : FsmVariable<bool>
+    {
         public static implicit operator FsmBool(bool value) => new FsmBool { Value = value };
     }
 
-    /// <summary>An int value or variable.</summary>
-    public class FsmInt : NamedVariable
+    public class FsmInt : FsmVariable<int> { }
+
+    public class FsmFloat : FsmVariable<float>
     {
-        private int value;
-
-        public int Value
-        {
-            get => value;
-            set
-            {
-                this.value = value;
-                HasValue = true;
-            }
-        }
-    }
-
-    /// <summary>A float value or variable.</summary>
-    public class FsmFloat : NamedVariable
-    {
-        private float value;
-
-        public float Value
-        {
-            get => value;
-            set
-            {
-                this.value = value;
-                HasValue = true;
-            }
-        }
-
         public static implicit operator FsmFloat(float value) => new FsmFloat { Value = value };
     }
 
-    /// <summary>A colour value or variable.</summary>
-    public class FsmColor : NamedVariable
-    {
-        private Color value;
+    public class FsmColor : FsmVariable<Color> { }
 
-        public Color Value
-        {
-            get => value;
-            set
-            {
-                this.value = value;
-                HasValue = true;
-            }
-        }
-    }
-
-    /// <summary>A game object value or variable.</summary>
-    public class FsmGameObject : NamedVariable
-    {
-        private GameObject value;
-
-        public GameObject Value
-        {
-            get => value;
-            set
-            {
-                this.value = value;
-                HasValue = true;
-            }
-        }
-    }
+    public class FsmGameObject : FsmVariable<GameObject> { }
 
     /// <summary>An engine object value or variable (an asset, a component).</summary>
-    public class FsmObject : NamedVariable
-    {
-        private UnityEngine.Object value;
-
-        public UnityEngine.Object Value
-        {
-            get => value;
-            set
-            {
-                this.value = value;
-                HasValue = true;
-            }
-        }
-    }
+    public class FsmObject : FsmVariable<UnityEngine.Object> { }
 
     /// <summary>Which game object an FsmOwnerDefault names.</summary>
     public enum OwnerOption
