@@ -30,8 +30,6 @@ namespace Pritatec
         private Material maskMaterial;
         private Material fillMaterial;
 
-        public Mode OutlineMode => outlineMode;
-        public Color OutlineColor => outlineColor;
         public float OutlineWidth => outlineWidth;
 
         private void Awake()
