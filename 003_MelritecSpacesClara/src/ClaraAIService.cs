@@ -18,6 +18,7 @@ namespace Melritec.Spaces.Clara
 
         private readonly List<ChatMessage> history = new List<ChatMessage>();
         private ClaraGatewayClient client;
+        private int conversation;
 
         public event Action<string> OnTokenReceived;
         public event Action<string> OnResponseComplete;
@@ -79,11 +80,14 @@ namespace Melritec.Spaces.Clara
         {
             ClaraTTSService voice = FindObjectOfType<ClaraTTSService>();
             client ??= CreateGatewayClient(debugMode);
+            // A reply sent before ClearHistory belongs to the cleared conversation: it reaches no one.
+            int sentIn = conversation;
+            Action<Action> ifCurrent = action => { if (sentIn == conversation) action(); };
             StartCoroutine(client.SendMessageStreaming(
                 message,
                 sentHistory,
-                token => OnTokenReceived?.Invoke(token),
-                response =>
+                token => ifCurrent(() => OnTokenReceived?.Invoke(token)),
+                response => ifCurrent(() =>
                 {
                     if (keepMessage)
                     {
@@ -91,14 +95,14 @@ namespace Melritec.Spaces.Clara
                     }
                     AddAssistantMessage(response);
                     OnResponseComplete?.Invoke(response);
-                },
-                error => OnError?.Invoke(error),
+                }),
+                error => ifCurrent(() => OnError?.Invoke(error)),
                 ttsEnabled: voice != null,
-                onAudioChunk: voice != null ? voice.QueueAudioChunk : null,
+                onAudioChunk: voice != null ? (audio, sentence, marks) => ifCurrent(() => voice.QueueAudioChunk(audio, sentence, marks)) : null,
                 systemPrompt: systemPrompt,
                 runtimeContextOverride: runtimeContextOverride,
-                onLimitReached: limit => OnLimitReached?.Invoke(limit),
-                onMessageEnd: () => OnMessageEnd?.Invoke()));
+                onLimitReached: limit => ifCurrent(() => OnLimitReached?.Invoke(limit)),
+                onMessageEnd: () => ifCurrent(() => OnMessageEnd?.Invoke())));
         }
 
         /// <summary>
@@ -148,6 +152,7 @@ namespace Melritec.Spaces.Clara
         public void ClearHistory()
         {
             history.Clear();
+            conversation++;
         }
     }
 }

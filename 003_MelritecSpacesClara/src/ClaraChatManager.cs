@@ -20,6 +20,7 @@ namespace Melritec.Spaces.Clara {
 
 		private readonly List<ClaraChatMessage> conversationHistory = new List<ClaraChatMessage>();
 		private readonly List<Action> unsubscribers = new List<Action>();
+		private readonly Queue<ClaraScriptedSpeechRequest> pendingSpeeches = new Queue<ClaraScriptedSpeechRequest>();
 		private IClaraTTSService ttsService;
 		private IClaraSTTEventSource sttService;
 		private IClaraFunctionExecutor functionExecutor;
@@ -112,6 +113,7 @@ namespace Melritec.Spaces.Clara {
 			turn = new ClaraConversationTurn();
 			turn.OnStarted += () => OnConversationTurnStarted?.Invoke();
 			turn.OnEnded += () => OnConversationTurnEnded?.Invoke();
+			turn.OnEnded += SpeakNextPending;
 
 			errorReporter = new ClaraGatewayErrorReporter(
 				streaming,
@@ -345,11 +347,16 @@ namespace Melritec.Spaces.Clara {
 
 		/// <summary>
 		/// A scripted speech is a turn of its own: Clara answers the instruction in a streamed
-		/// message, as she answers a user message.
+		/// message, as she answers a user message. One that comes while a turn is open waits for
+		/// its end; waiting ones run in the order they came.
 		/// </summary>
 		public void Speak(ClaraScriptedSpeechRequest request) {
 			if (aiService == null) {
 				Debug.LogWarning("[ClaraChatManager] No ClaraAIService assigned; scripted speech dropped.");
+				return;
+			}
+			if (IsConversationActive) {
+				pendingSpeeches.Enqueue(request);
 				return;
 			}
 
@@ -357,6 +364,12 @@ namespace Melritec.Spaces.Clara {
 			SetInputEnabled(false);
 			StartClaraStreamingMessage();
 			aiService.ProcessScriptedSpeech(request);
+		}
+
+		private void SpeakNextPending() {
+			if (pendingSpeeches.Count > 0) {
+				Speak(pendingSpeeches.Dequeue());
+			}
 		}
 
 		public void ShowNpcLimitMessage(string npcName, ClaraGatewayClient.GatewayLimitError limitError) {
@@ -518,12 +531,14 @@ namespace Melritec.Spaces.Clara {
 		public void RestartConversation(bool showWelcome) {
 			ClearLocalState(true);
 			aiService?.ClearHistory();
+			SetInputEnabled(true);
 
 			if (showWelcome) {
 				TryAddWelcomeMessage();
 			}
 			OnConversationRestarted?.Invoke();
 			Log("Conversation restarted");
+			SpeakNextPending();
 		}
 
 		/// <summary>

@@ -219,6 +219,7 @@ namespace Melritec.Spaces.Clara.TTS
             // No empty-queue event is raised on Clear, so listeners only hear about queues that
             // drain by themselves.
             isPlaying = false;
+            isPaused = false;
 
             Log("Cleared queue");
         }
@@ -321,7 +322,8 @@ namespace Melritec.Spaces.Clara.TTS
             if (audioSource != null)
             {
                 audioSource.Pause();
-                isPaused = true;
+                // Only a clip in play is held; with nothing playing there is nothing to pause.
+                isPaused = isPlaying;
                 Log("Paused");
             }
         }

@@ -16,6 +16,7 @@ namespace Melritec.Spaces.Clara.TTS
 
         private AudioPlaybackQueue queue;
         private ClaraGatewayClient client;
+        private int skips;
 
         public event Action<string> OnSentencePlaybackStarted;
         public event Action<string> OnSpeechSyncedCallScheduled;
@@ -39,15 +40,27 @@ namespace Melritec.Spaces.Clara.TTS
         }
 
         /// <summary>
-        /// A new user message skips what is left of the previous reply; speech clips stay.
+        /// A new user message or a restart skips what is left of the previous reply; speech clips
+        /// stay.
         /// </summary>
         private void Start()
         {
             ClaraChatManager chat = FindObjectOfType<ClaraChatManager>();
             if (chat != null)
             {
-                chat.OnUserMessageSent += message => queue.SkipAllSkippable();
+                chat.OnUserMessageSent += message => SkipReply();
+                chat.OnConversationRestarted += SkipReply;
             }
+        }
+
+        /// <summary>
+        /// The calls of a skipped sentence are not released: each release checks that no skip
+        /// came while it waited.
+        /// </summary>
+        private void SkipReply()
+        {
+            queue.SkipAllSkippable();
+            skips++;
         }
 
         /// <summary>
@@ -123,8 +136,12 @@ namespace Melritec.Spaces.Clara.TTS
 
         private System.Collections.IEnumerator ReleaseAt(ClaraFunctionMark mark)
         {
+            int skipsBefore = skips;
             yield return new WaitForSeconds(mark.TimeSeconds);
-            OnSpeechSyncedCallReady?.Invoke(mark.FunctionCall);
+            if (skips == skipsBefore)
+            {
+                OnSpeechSyncedCallReady?.Invoke(mark.FunctionCall);
+            }
         }
 
         /// <summary>

@@ -31,6 +31,21 @@ namespace Melritec.Spaces.ClaraContext
             $"[[{ClaraFunctionNames.EnterSpace}:type=startRoom]]",
         };
 
+        /// <summary>
+        /// Providers enabled before this aggregator found none, or one of an earlier scene: both
+        /// cached searches are cleared and the providers already enabled are taken in, so load
+        /// order does not matter.
+        /// </summary>
+        private void Awake()
+        {
+            ClaraContextProvider.ClearCachedAggregator();
+            ClaraGatewayClient.ClearCachedAggregator();
+            foreach (ClaraContextProvider provider in FindObjectsOfType<ClaraContextProvider>().Where(p => p.isActiveAndEnabled))
+            {
+                RegisterContextProvider(provider);
+            }
+        }
+
         public void RegisterContextProvider(ClaraContextProvider provider)
         {
             if (provider != null && !providers.Contains(provider))

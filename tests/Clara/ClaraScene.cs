@@ -36,7 +36,6 @@ namespace Spaces.Tests.Clara
         protected ClaraScene()
         {
             Environment.SetEnvironmentVariable("SPACES_PERSISTENT_DATA_PATH", dataFolder);
-            ClaraGatewayClient.ClearCachedAggregator();
             ClaraGuestGate.IsLocalUserGuest = null;
             ClaraGuestGate.IsLocalUserInStationaryZone = null;
         }

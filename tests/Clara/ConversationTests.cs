@@ -1,6 +1,8 @@
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using Melritec.Spaces.Clara;
+using Melritec.Spaces.Clara.TTS;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
@@ -37,6 +39,27 @@ namespace Spaces.Tests.Clara
             Assert.Equal(new[] { $"Clara: {Welcome}" }, Shown);
             Assert.Equal(0, Ai.MessageCount);
             Assert.False(popup.IsVisible);
+        }
+
+        [Fact]
+        public void ARestartMidReplyDropsTheReplyAndItsSpeechAndFreesTheSendButton()
+        {
+            StartGateway();
+            var spoken = new List<string>();
+            Spawn<ClaraTTSService>("Voice").OnSentencePlaybackStarted += spoken.Add;
+            BuildClara();
+            Type("Tell me about the lab");
+            RunUntil(() => Shown.Last() != "Clara: ");
+
+            Manager.RestartConversation();
+            RunForAReply();
+            Assert.Equal(new[] { $"Clara: {Welcome}" }, Shown);
+            Assert.Empty(spoken);
+            Assert.True(Send.interactable);
+
+            Type("Again");
+            FinishTurn();
+            Assert.Equal("Clara: I have 0 earlier messages. You said: Again", Shown[2]);
         }
 
         [Fact]

@@ -18,8 +18,6 @@ namespace Spaces.Tests.Clara
         private ClaraContextProvider bench;
         private readonly List<string> fired = new();
 
-        public SceneContextTests() => ClaraContextProvider.ClearCachedAggregator();
-
         /// <summary>The example's scene: Clara with her executor, the context, a lecture, an object and a trigger.</summary>
         private void BuildLab(ClaraEventTriggerTiming timing = ClaraEventTriggerTiming.SpeechPosition, bool speaks = false)
         {
@@ -67,6 +65,24 @@ namespace Spaces.Tests.Clara
             Assert.Equal("## Workspace: Lab\n\nOne bench.", aggregator.BuildRuntimeContextParts().World);
             bench.enabled = true;
             Assert.Contains("Lab_Bench", aggregator.BuildRuntimeContext());
+        }
+
+        [Fact]
+        public void ProvidersEnabledBeforeTheAggregatorAreInTheWorldInEachScene()
+        {
+            StartGateway();
+            foreach (string name in new[] { "Fume Hood", "Sink" })
+            {
+                EngineHost.Reset();
+                Spawn<ClaraContextProvider>(name);
+                new GameObject("Services").AddComponent<ClaraContextAggregator>();
+                BuildClara();
+
+                Type("Where am I?");
+                FinishTurn();
+
+                Assert.StartsWith("Clara: Context received: world (", Shown.Last());
+            }
         }
 
         [Fact]
@@ -125,6 +141,22 @@ namespace Spaces.Tests.Clara
             Assert.Equal("after 9 sentences, playing False", fired.Last());
         }
 
+        [Fact]
+        public void TheCallsOfASentenceSkippedByANewMessageDoNotRun()
+        {
+            BuildLab(ClaraEventTriggerTiming.SpeechPosition, speaks: true);
+            var spoken = new List<string>();
+            FindVoice().OnSentencePlaybackStarted += spoken.Add;
+
+            Type("Ring the bell [[trigger_event:target=Bell]] now.");
+            RunUntil(() => spoken.Any(s => s.Contains("bell")));
+            Type("Stop");
+            FinishTurn();
+
+            Assert.Contains("You said: Stop", spoken);
+            Assert.Empty(fired);
+        }
+
         private static ClaraTTSService FindVoice() => Object.FindObjectOfType<ClaraTTSService>();
 
         [Fact]
@@ -165,6 +197,21 @@ namespace Spaces.Tests.Clara
             var systemPrompt = instructionIsSystemPrompt ? "system_prompt (15 chars), " : "";
             Assert.Equal(new[] { $"Clara: {echo}", $"Clara: Context received: {systemPrompt}runtime_context ({context.Length} chars)." }, Shown.Skip(Shown.Count - 2));
             Assert.Equal(3, Ai.MessageCount);
+        }
+
+        [Fact]
+        public void ScriptedSpeechesWaitForTheOpenTurnAndFollowInTheOrderTheyCame()
+        {
+            BuildLab();
+            EngineHost.Step(ClaraScriptedSpeech.BucketCapacity * ClaraScriptedSpeech.TokenRefillSeconds);
+
+            Type("Hi");
+            Spawn<ClaraScriptedSpeech>("First", null, ("instruction", "First.")).Trigger();
+            Spawn<ClaraScriptedSpeech>("Second", null, ("instruction", "Second.")).Trigger();
+            FinishTurn();
+
+            Assert.Equal(new[] { "Hi", "First.", "Second." }, Shown.Where(s => s.Contains("You said: ")).Select(s => s.Split("You said: ")[1]));
+            Assert.DoesNotContain("Clara: ", Shown);
         }
     }
 }

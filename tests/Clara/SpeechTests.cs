@@ -155,6 +155,21 @@ namespace Spaces.Tests.Clara
         }
 
         [Fact]
+        public void APauseHoldsOnlyAClipInPlayAndClearEndsIt()
+        {
+            queue.Pause();
+            queue.Enqueue(Clip("a"));
+            Frames(10);
+            queue.Enqueue(Clip("b"));
+            queue.Pause();
+            queue.Clear();
+            queue.Enqueue(Clip("c"));
+            Frames(10);
+
+            Assert.Equal(new[] { "start a", "end a", "empty", "start b", "start c", "end c", "empty" }, events);
+        }
+
+        [Fact]
         public void PauseHoldsTheClipAndTheVolumeIsClamped()
         {
             queue.Enqueue(Clip("a"));
