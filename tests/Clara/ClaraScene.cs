@@ -36,6 +36,7 @@ namespace Spaces.Tests.Clara
         protected ClaraScene()
         {
             Environment.SetEnvironmentVariable("SPACES_PERSISTENT_DATA_PATH", dataFolder);
+            ClaraGatewayClient.ClearCachedAggregator();
             ClaraGuestGate.IsLocalUserGuest = null;
             ClaraGuestGate.IsLocalUserInStationaryZone = null;
         }
