@@ -41,18 +41,26 @@ namespace Melritec.Spaces
     /// </summary>
     public class MediaController : SceneSingleton<MediaController>
     {
+        [Tooltip("The built-in objects a workspace can hold, found by name.")]
+        [SerializeField] private List<GameObject> builtInObjects = new List<GameObject>();
+
         private readonly List<WorkspaceObject> workspaceObjects = new List<WorkspaceObject>();
 
         public WorkspaceObjectProperties[] WorkspaceObjects => workspaceObjects.Where(o => o != null).Select(o => o.properties).ToArray();
 
         /// <summary>
-        /// Places the object in the workspace as its properties say.
+        /// Places a copy of the built-in object of that name in the workspace as its properties
+        /// say; a name it doesn't hold places nothing.
         /// </summary>
         public WorkspaceObject CreateWorkspaceObject(WorkspaceObjectProperties properties, bool fromSavedWorkspace)
         {
-            var placed = new GameObject(properties.name);
-            placed.transform.position = properties.position;
-            placed.transform.rotation = properties.rotation;
+            GameObject builtIn = builtInObjects.FirstOrDefault(o => o != null && o.name == properties.name);
+            if (builtIn == null)
+            {
+                Debug.LogWarning($"[MediaController] No built-in object named '{properties.name}'.");
+                return null;
+            }
+            GameObject placed = Instantiate(builtIn, properties.position, properties.rotation);
             placed.transform.localScale = properties.scale;
             WorkspaceObject workspaceObject = placed.AddComponent<WorkspaceObject>();
             workspaceObject.properties = properties;

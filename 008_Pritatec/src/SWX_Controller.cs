@@ -37,9 +37,17 @@ namespace Pritatec
             UpdateFarPress();
         }
 
+        /// <summary>
+        /// A touched collider without an Interactable, such as the table under a crate, leaves the
+        /// hover as it is.
+        /// </summary>
         private void OnTriggerStay(Collider other)
         {
-            SetHovered(other.GetComponentInParent<Interactable>());
+            Interactable interactable = other.GetComponentInParent<Interactable>();
+            if (interactable != null)
+            {
+                SetHovered(interactable);
+            }
         }
 
         private void OnTriggerExit(Collider other)
@@ -99,8 +107,15 @@ namespace Pritatec
             }
         }
 
+        /// <summary>
+        /// An object another hand holds is handed over: that hand lets go of it first.
+        /// </summary>
         private void Grab(BaseGrabbable grabbable)
         {
+            if (grabbable.interactor != null && grabbable.interactor != this)
+            {
+                grabbable.interactor.Release();
+            }
             grabbable.OnGrab(this);
             if (grabbable.IsGrabbed && grabbable.interactor == this)
             {

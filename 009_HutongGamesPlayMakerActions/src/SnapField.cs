@@ -66,6 +66,11 @@ namespace Pritatec
             if (snappedObject != null && snappedObject != snappable)
             {
                 ExtReleaseObject();
+                // The part replaced here no longer points at this field.
+                if (snappedObject.CurrentSnapField == this)
+                {
+                    snappedObject.CurrentSnapField = null;
+                }
             }
             if (snappable.CurrentSnapField != null && snappable.CurrentSnapField != this)
             {

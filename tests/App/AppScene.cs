@@ -90,7 +90,13 @@ namespace Spaces.Tests.App
                 new Content { identifier = "lab", locationName = "Chemistry Lab" },
             }));
             Spawn<WorkspaceController>("Workspace", null, ("workspaceIdentifier", "ws-1"), ("workspaceName", "Team Board"));
-            Spawn<MediaController>("Media");
+            var beaker = new GameObject("Beaker");
+            beaker.SetActive(false);
+            beaker.AddComponent<BoxCollider>().isTrigger = true;
+            beaker.AddComponent<Pritatec.Grabbable>().connectedRigidbody = beaker.AddComponent<Rigidbody>();
+            new GameObject("Liquid", typeof(MeshRenderer)).transform.SetParent(beaker.transform);
+            beaker.SetActive(true);
+            Spawn<MediaController>("Media", null, ("builtInObjects", new List<GameObject> { beaker, new GameObject("Flask") }));
             PopupTitle = new GameObject("Popup Title").AddComponent<TextMeshProUGUI>();
             Popup = new GameObject("Popup Panel");
             Popup.SetActive(false);

@@ -212,7 +212,7 @@ namespace Spaces.Tests.App
         }
 
         [Fact]
-        public void ASpawnedObjectAppearsAtTheMenuAndTheMenuToggles()
+        public void ASpawnedObjectIsACopyOfTheBuiltInOneAtTheMenuAndTheMenuToggles()
         {
             BuildApp();
             Menu.transform.position = new Vector3(2f, 1.5f, 3f);
@@ -220,11 +220,18 @@ namespace Spaces.Tests.App
             Menu.SpawnObject(new GameObject("Beaker"));
 
             var placed = Object.FindObjectsOfType<WorkspaceObject>().Single();
-            Assert.Equal("Beaker", placed.name);
+            Assert.Equal("Beaker", placed.properties.name);
             Assert.Equal(new Vector3(2f, 1.5f, 3f), placed.transform.position);
+            Assert.True(placed.GetComponent<BoxCollider>().isTrigger);
+            Assert.Same(placed.GetComponent<Rigidbody>(), placed.GetComponent<Pritatec.Grabbable>().connectedRigidbody);
+            Assert.NotNull(placed.GetComponentInChildren<MeshRenderer>());
             Assert.Equal(WorkspaceObject.WorkspaceObjectType.BuiltIn, placed.properties.type);
             Assert.Null(placed.properties.identifier);
             Assert.True(Menu.MenuIsOpen);
+
+            Menu.SpawnObject(new GameObject("Teapot"));
+            Assert.Contains("[MediaController] No built-in object named 'Teapot'.", Warnings);
+            Assert.Single(Object.FindObjectsOfType<WorkspaceObject>());
         }
 
         [Fact]

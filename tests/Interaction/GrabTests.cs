@@ -96,5 +96,37 @@ namespace Spaces.Tests.Interaction
             EngineHost.Step(0.02f);
             Assert.True(cube.IsGrabbed);
         }
+
+        [Fact]
+        public void TouchingWhatTheObjectRestsOnKeepsItHovered()
+        {
+            var table = new GameObject("Table").AddComponent<BoxCollider>();
+
+            Touch();
+            EngineHost.Deliver(hand.gameObject, "OnTriggerStay", table);
+            Trigger(1f);
+
+            Assert.Equal(new[] { "hover start", "grabbed", "grabbed event" }, events);
+        }
+
+        [Fact]
+        public void TheOtherHandTakesOverWhatTheFirstHolds()
+        {
+            var left = Spawn<SWX_XR_Controller>("Left Hand", null, ("isRight", false));
+            Touch();
+            Trigger(1f);
+
+            EngineHost.Deliver(left.gameObject, "OnTriggerStay", box);
+            EngineHost.SetInput("left trigger", 1f);
+            EngineHost.Step(0.02f);
+            Trigger(0f);
+            left.transform.position = new Vector3(-1f, 0f, 0f);
+            EngineHost.Step(0.02f);
+
+            Assert.Same(cube, left.grabbedBaseGrabbable);
+            Assert.Null(hand.grabbedBaseGrabbable);
+            Assert.Equal(new Vector3(-1f, 0f, 0.5f), cube.transform.position);
+            Assert.True(box.isTrigger);
+        }
     }
 }

@@ -195,6 +195,28 @@ namespace Spaces.Tests.PlayMaker
         }
 
         [Fact]
+        public void APartReplacedOnASnapFieldNoLongerClaimsIt()
+        {
+            var field = new GameObject("Field").AddComponent<SnapField>();
+            var first = Cube("Part 1").gameObject.AddComponent<Snappable>();
+            var second = Cube("Part 2").gameObject.AddComponent<Snappable>();
+            field.ExtSnapObject(first);
+            field.ExtReleaseObject();
+            var snap = Acting(new SnapObject());
+            snap.snappableObject = Ref(second.gameObject);
+            snap.snapFieldObject = Ref(field.gameObject);
+            var release = Then("Acting", "Releasing", new ReleaseSnappedObject());
+            release.interaction = ReleaseSnappedObject.Interaction.ReleaseSnappable;
+            release.snappableObject = Ref(first.gameObject);
+
+            Frames(7);
+
+            Assert.Null(first.CurrentSnapField);
+            Assert.Same(second, field.snappedObject);
+            Assert.Same(field, second.CurrentSnapField);
+        }
+
+        [Fact]
         public void ReturnObjectToStartPositionPutsItBackAtRest()
         {
             var cube = Cube();
