@@ -62,22 +62,6 @@ namespace Melritec.Spaces.Gateway
         /// <param name="windowSeconds">Length of a user's fixed usage window, starting at the user's first request in it.</param>
         public GatewayServer(int port, string apiKey, int usageLimit, int windowSeconds)
         {
-            if (port < 0 || port > 65535)
-            {
-                throw new ArgumentOutOfRangeException(nameof(port), "The port must be between 0 and 65535.");
-            }
-            if (string.IsNullOrEmpty(apiKey))
-            {
-                throw new ArgumentException("The API key must not be empty.", nameof(apiKey));
-            }
-            if (usageLimit < 0)
-            {
-                throw new ArgumentOutOfRangeException(nameof(usageLimit), "The usage limit must not be negative.");
-            }
-            if (windowSeconds < 1)
-            {
-                throw new ArgumentOutOfRangeException(nameof(windowSeconds), "The window must be at least one second.");
-            }
             requestedPort = port;
             this.apiKey = apiKey;
             this.usageLimit = usageLimit;
@@ -95,11 +79,6 @@ namespace Melritec.Spaces.Gateway
         /// </summary>
         public void Start()
         {
-            if (listener != null)
-            {
-                throw new InvalidOperationException("The gateway is already running.");
-            }
-
             // A free port found by probing may be taken before it is bound again, so a picked port
             // is tried a few times.
             int attempts = requestedPort == 0 ? 10 : 1;
@@ -639,19 +618,13 @@ namespace Melritec.Spaces.Gateway
         private class ChatRequest
         {
             public string message;
-            public HistoryMessage[] history;
+            public JsonElement[] history;
             public bool tts_enabled;
             public string system_prompt;
             public string runtime_context;
             public string world;
             public string situation;
             public string local_function_tools;
-        }
-
-        private class HistoryMessage
-        {
-            public string role;
-            public string content;
         }
 
         // The voice_preset and voice_language the client sends are accepted and ignored: the

@@ -290,10 +290,6 @@ namespace HutongGames.PlayMaker
 
         internal void AddState(string name, FsmStateAction[] actions)
         {
-            if (states.Any(s => s.Name == name))
-            {
-                throw new ArgumentException($"The FSM already has a state named {name}.", nameof(name));
-            }
             foreach (var action in actions)
             {
                 action.Fsm = this;

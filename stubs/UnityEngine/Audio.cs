@@ -43,18 +43,6 @@ namespace UnityEngine
             Array.Copy(data, 0, this.data, start, Math.Min(data.Length, this.data.Length - start));
             return true;
         }
-
-        /// <summary>Reads interleaved samples from the frame offset on into the array, as many as it holds.</summary>
-        public bool GetData(float[] data, int offsetSamples)
-        {
-            var start = offsetSamples * channels;
-            if (data == null || start < 0 || start > this.data.Length)
-            {
-                return false;
-            }
-            Array.Copy(this.data, start, data, 0, Math.Min(data.Length, this.data.Length - start));
-            return true;
-        }
     }
 
     /// <summary>

@@ -28,8 +28,6 @@ namespace UnityEngine
 
         public bool isDone { get; private set; }
 
-        public event Action<AsyncOperation> completed;
-
         /// <summary>Called once a frame on the main thread; returns true once the work is done.</summary>
         protected virtual bool Poll() => true;
 
@@ -40,7 +38,6 @@ namespace UnityEngine
                 if (!op.Poll()) continue;
                 running.Remove(op);
                 op.isDone = true;
-                op.completed?.Invoke(op);
             }
         }
     }

@@ -147,10 +147,6 @@ namespace UnityEngine
 
         public Component GetComponent(Type type) => gameObject.GetComponent(type);
 
-        public T[] GetComponents<T>() => gameObject.GetComponents<T>();
-
-        public bool TryGetComponent<T>(out T component) => gameObject.TryGetComponent(out component);
-
         public T GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponentInChildren<T>(includeInactive);
 
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);

@@ -4,11 +4,6 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    /// <summary>
-    /// The mouse (and, through UnityEngine.XR, the controllers) as values the host sets. A control
-    /// is pressed above 0.5; it went down (or up) in the first frame it is seen pressed (or
-    /// released) after a frame it was not.
-    /// </summary>
     /// <summary>The keys the scripts ask for.</summary>
     public enum KeyCode
     {
@@ -17,6 +12,11 @@ namespace UnityEngine
         Escape,
     }
 
+    /// <summary>
+    /// The mouse (and, through UnityEngine.XR, the controllers) as values the host sets. A control
+    /// is pressed above 0.5; it went down (or up) in the first frame it is seen pressed (or
+    /// released) after a frame it was not.
+    /// </summary>
     public static class Input
     {
         private static readonly Dictionary<string, float> current = new();
@@ -27,10 +27,6 @@ namespace UnityEngine
 
         /// <summary>Whether the mouse button (0 left, 1 right, 2 middle) is held.</summary>
         public static bool GetMouseButton(int button) => IsPressed(current, MouseButton(button));
-
-        /// <summary>Whether the mouse button went down this frame.</summary>
-        public static bool GetMouseButtonDown(int button) =>
-            IsPressed(current, MouseButton(button)) && !IsPressed(previous, MouseButton(button));
 
         /// <summary>Whether the mouse button went up this frame.</summary>
         public static bool GetMouseButtonUp(int button) =>

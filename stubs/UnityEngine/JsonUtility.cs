@@ -36,12 +36,6 @@ namespace UnityEngine
             return (T)target;
         }
 
-        public static void FromJsonOverwrite(string json, object objectToOverwrite)
-        {
-            if (objectToOverwrite == null) throw new ArgumentNullException(nameof(objectToOverwrite));
-            Fill(objectToOverwrite, ParseObject(json), 0);
-        }
-
         private static JsonElement ParseObject(string json)
         {
             using var document = JsonDocument.Parse(json);

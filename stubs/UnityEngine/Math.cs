@@ -198,8 +198,6 @@ namespace UnityEngine
 
         public Vector3 direction { get; }
 
-        public Vector3 GetPoint(float distance) => origin + direction * distance;
-
         public override string ToString() => $"Origin: {origin}, Dir: {direction}";
     }
 

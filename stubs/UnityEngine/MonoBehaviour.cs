@@ -64,10 +64,6 @@ namespace UnityEngine
 
         internal void RemoveChild(Transform child) => children.Remove(child);
 
-        public int childCount => children.Count;
-
-        public Transform GetChild(int index) => children[index];
-
         public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
 
         public int GetSiblingIndex() =>

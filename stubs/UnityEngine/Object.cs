@@ -29,8 +29,6 @@ namespace UnityEngine
 
         internal virtual void SetObjectName(string value) => objectName = value;
 
-        public int GetInstanceID() => instanceId;
-
         public override string ToString() => $"{name} ({GetType().FullName})";
 
         public override bool Equals(object other) => other is Object o ? this == o : other == null && !IsAlive(this);
@@ -56,12 +54,6 @@ namespace UnityEngine
         {
             if (!IsAlive(obj)) return;
             EngineHost.QueueDestroy(obj);
-        }
-
-        public static void DestroyImmediate(Object obj)
-        {
-            if (!IsAlive(obj)) return;
-            EngineHost.DestroyNow(obj);
         }
 
         /// <summary>
@@ -116,7 +108,7 @@ namespace UnityEngine
             {
                 foreach (var field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
-                    var serialized = field.IsPublic ? !field.IsNotSerialized : field.IsDefined(typeof(SerializeField));
+                    var serialized = field.IsPublic ? !field.IsDefined(typeof(NonSerializedAttribute)) : field.IsDefined(typeof(SerializeField));
                     if (engine || serialized) field.SetValue(to, Remap(field.GetValue(from), copies));
                 }
             }

@@ -30,7 +30,7 @@ namespace UnityEngine
             {
                 return false;
             }
-            hitInfo = new RaycastHit(ray.GetPoint(distance), distance, this);
+            hitInfo = new RaycastHit(distance, this);
             return true;
         }
     }
@@ -68,30 +68,22 @@ namespace UnityEngine
         VelocityChange,
     }
 
-    /// <summary>A physics body with mass 1: it keeps the velocities it is given; nothing moves it.</summary>
     /// <summary>A capsule that moves a character; only its enabled state is used.</summary>
     public class CharacterController : Collider { }
 
+    /// <summary>A physics body with mass 1: it keeps the velocities it is given; nothing moves it.</summary>
     public class Rigidbody : Component
     {
         public Vector3 velocity { get; set; } = Vector3.zero;
 
         public Vector3 angularVelocity { get; set; } = Vector3.zero;
 
-        public bool isKinematic { get; set; }
-
-        public bool useGravity { get; set; } = true;
-
         /// <summary>
         /// Impulse and VelocityChange change the velocity at once; Force and Acceleration act for
-        /// the current frame's time. A kinematic body is not moved by forces.
+        /// the current frame's time.
         /// </summary>
         public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
         {
-            if (isKinematic)
-            {
-                return;
-            }
             var instant = mode == ForceMode.Impulse || mode == ForceMode.VelocityChange;
             velocity += instant ? force : force * Time.deltaTime;
         }
@@ -100,23 +92,15 @@ namespace UnityEngine
     /// <summary>Where a ray hit a collider.</summary>
     public struct RaycastHit
     {
-        internal RaycastHit(Vector3 point, float distance, Collider collider)
+        internal RaycastHit(float distance, Collider collider)
         {
-            this.point = point;
             this.distance = distance;
             this.collider = collider;
         }
 
-        public Vector3 point { get; }
-
         public float distance { get; }
 
         public Collider collider { get; }
-
-        public Transform transform => collider != null ? collider.transform : null;
-
-        /// <summary>The body the collider belongs to: on its object or a parent.</summary>
-        public Rigidbody rigidbody => collider != null ? collider.GetComponentInParent<Rigidbody>() : null;
     }
 
     /// <summary>Scene queries over every enabled collider on an active object.</summary>

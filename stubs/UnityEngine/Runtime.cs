@@ -14,20 +14,17 @@ namespace UnityEngine
         public static float time { get; private set; }
         public static float deltaTime { get; private set; }
         public static float unscaledDeltaTime => deltaTime;
-        public static int frameCount { get; private set; }
         public static float realtimeSinceStartup => (float)clock.Elapsed.TotalSeconds;
 
         internal static void Advance(float delta)
         {
             deltaTime = delta;
             time += delta;
-            frameCount++;
         }
 
         internal static void Restart()
         {
             deltaTime = 0f;
-            frameCount = 0;
         }
     }
 

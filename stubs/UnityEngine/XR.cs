@@ -38,9 +38,6 @@ namespace UnityEngine.XR
 
         internal InputDevice(XRNode node) => this.node = node;
 
-        /// <summary>A controller is always there.</summary>
-        public bool isValid => true;
-
         /// <summary>The control's value, 0 when the host never set it.</summary>
         public bool TryGetFeatureValue(InputFeatureUsage<float> usage, out float value)
         {
