@@ -40,7 +40,6 @@ namespace Melritec.Spaces.PlayerRig
     {
         public class RigChangedEventArgs : EventArgs
         {
-            public SpacesPlayerRig Rig;
         }
 
         [SerializeField] private SpacesPlayerRigType rigType = SpacesPlayerRigType.PrefabDesktop;
@@ -66,7 +65,7 @@ namespace Melritec.Spaces.PlayerRig
                 rig.gameObject.SetActive(true);
             }
             CurrentRig = rig;
-            rigChanged?.Invoke(this, new RigChangedEventArgs { Rig = rig });
+            rigChanged?.Invoke(this, new RigChangedEventArgs());
         }
     }
 }

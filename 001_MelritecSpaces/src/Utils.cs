@@ -31,7 +31,8 @@ namespace Melritec.Spaces.Utils
     }
 
     /// <summary>
-    /// Places a menu for the desktop rig, in place of the VR body lock.
+    /// Marks the menu as on the desktop rig: the player menu enables it in place of the VR body
+    /// lock; it does nothing but be enabled or not.
     /// </summary>
     public class DesktopSolver : MonoBehaviour
     {

@@ -156,7 +156,7 @@ namespace Melritec.Spaces.Clara
         public ClaraChatMessageUI AddMessage(ClaraChatMessage message)
         {
             var bubbleObject = new GameObject(message.IsFromUser ? "User Message" : message.IsSpeechClip ? "Speech Clip Message" : "Clara Message");
-            bubbleObject.transform.SetParent(messageContainer != null ? messageContainer : transform, false);
+            bubbleObject.transform.SetParent(messageContainer, false);
             var bubble = bubbleObject.AddComponent<ClaraChatMessageUI>();
             bubble.Setup(message);
             ScrollToBottom();
@@ -165,7 +165,7 @@ namespace Melritec.Spaces.Clara
 
         public void ClearAllMessages()
         {
-            foreach (Transform child in messageContainer != null ? messageContainer : transform)
+            foreach (Transform child in messageContainer)
             {
                 Destroy(child.gameObject);
             }

@@ -122,11 +122,6 @@ namespace Melritec.Spaces.ClaraContext
             return holder != null ? holder.WorkspaceContext : null;
         }
 
-        private static IClaraStepTracker FindStepTracker()
-        {
-            return FindObjectsOfType<MonoBehaviour>().OfType<IClaraStepTracker>().FirstOrDefault();
-        }
-
         private static string BuildWorkspace()
         {
             ClaraWorkspaceContext workspace = FindWorkspace();
@@ -154,7 +149,7 @@ namespace Melritec.Spaces.ClaraContext
         private static string BuildSituation()
         {
             ClaraWorkspaceContext workspace = FindWorkspace();
-            IClaraStepTracker tracker = FindStepTracker();
+            IClaraStepTracker tracker = ClaraServiceLocator.FindByInterface<IClaraStepTracker>();
             int activeLecture = tracker != null ? tracker.ActiveLectureIndex : -1;
             HashSet<int> completed = (tracker as ClaraStepTracker)?.CompletedLectures;
 

@@ -10,16 +10,11 @@ namespace Melritec.Spaces.ClaraContext
     [AddComponentMenu("Clara/Step Tracker")]
     public class ClaraStepTracker : MonoBehaviour, IClaraStepTracker
     {
-        private readonly HashSet<int> completedLectures = new HashSet<int>();
-
         public int ActiveLectureIndex { get; private set; } = -1;
 
         public string CurrentStepDescription { get; private set; }
 
-        /// <summary>
-        /// A copy, so callers cannot change the tracked set.
-        /// </summary>
-        public HashSet<int> CompletedLectures => new HashSet<int>(completedLectures);
+        public HashSet<int> CompletedLectures { get; } = new HashSet<int>();
 
         public void SetCurrentStep(string stepDescription, string stateName)
         {
@@ -42,7 +37,7 @@ namespace Melritec.Spaces.ClaraContext
 
         public void CompleteLecture(int lectureIndex)
         {
-            completedLectures.Add(lectureIndex);
+            CompletedLectures.Add(lectureIndex);
         }
     }
 }

@@ -22,15 +22,11 @@ namespace Pritatec
         private const string MaskShaderName = "Custom/Outline Mask";
         private const string FillShaderName = "Custom/Outline Fill";
 
-        [SerializeField] private Mode outlineMode;
         [SerializeField] private Color outlineColor = Color.white;
-        [SerializeField] private float outlineWidth = 2f;
 
         private Renderer outlinedRenderer;
         private Material maskMaterial;
         private Material fillMaterial;
-
-        public float OutlineWidth => outlineWidth;
 
         private void Awake()
         {
@@ -61,12 +57,11 @@ namespace Pritatec
         }
 
         /// <summary>
-        /// Takes the configuration's mode, width and colour and shows the outline.
+        /// Takes the configuration's colour into the fill and shows the outline; nothing is drawn,
+        /// so its mode and width are not kept.
         /// </summary>
         public void UpdatePropertiesAndActivateOutline(HighlightingEffectConfiguration.OutlineConfig config)
         {
-            outlineMode = config.outlineMode;
-            outlineWidth = config.outlineWidth;
             outlineColor = config.defaultColor;
             fillMaterial.SetColor(Shader.PropertyToID("_OutlineColor"), outlineColor);
             enabled = true;

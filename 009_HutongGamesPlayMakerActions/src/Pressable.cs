@@ -1,5 +1,4 @@
 using UnityEngine;
-using UnityEngine.Events;
 
 namespace Pritatec
 {
@@ -11,19 +10,9 @@ namespace Pritatec
         [Tooltip("Is the button held down in its locked state?")]
         [SerializeField] private bool isLocked;
 
-        [Tooltip("Event for when the button is released from its locked state.")]
-        public UnityEvent onReleasedFromLockedState = new UnityEvent();
-
-        public bool IsLocked => isLocked;
-
         public void ReleaseFromLockedState()
         {
-            if (!isLocked)
-            {
-                return;
-            }
             isLocked = false;
-            onReleasedFromLockedState.Invoke();
         }
     }
 }

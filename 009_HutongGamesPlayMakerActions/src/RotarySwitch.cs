@@ -10,8 +10,6 @@ namespace Pritatec
         [SerializeField] private int stepCount = 2;
         [SerializeField] private float degreesPerStep = 45f;
 
-        public int CurrentStep { get; private set; }
-
         /// <summary>
         /// Turns to the step; a step the switch does not have is refused with a warning.
         /// </summary>
@@ -22,7 +20,6 @@ namespace Pritatec
                 Debug.LogWarning($"[RotarySwitch] '{name}' has no step {stepID} (0-{stepCount - 1}).");
                 return;
             }
-            CurrentStep = stepID;
             transform.localRotation = Quaternion.AngleAxis(stepID * degreesPerStep, Vector3.forward);
         }
     }

@@ -62,7 +62,7 @@ namespace Spaces.Tests.Interaction
 
             Trigger(1f);
             Assert.Equal(new[] { "Standard", "Custom/Outline Mask", "Custom/Outline Fill" }, MaterialShaders);
-            Assert.Equal(3f, renderer.GetComponent<Outline>().OutlineWidth);
+            Assert.Equal(Color.green, renderer.materials[2].GetColor(Shader.PropertyToID("_OutlineColor")));
 
             Trigger(0f);
             Assert.Equal(new[] { "Shader Graphs/SimpleHighlightShaderGraph" }, MaterialShaders);

@@ -163,10 +163,11 @@ namespace Spaces.Tests.PlayMaker
 
             Acting(new ReleaseGrabbable()).grabbableObject = Ref(cube.gameObject);
             Then("Acting", "Unlatching", new ReleasePressable()).PressableGO = Ref(pressable.gameObject);
+            fsm.AddTransition("Unlatching", "FINISHED", "Done");
             EngineHost.Step(0.02f);
 
             Assert.False(cube.IsGrabbed);
-            Assert.False(pressable.IsLocked);
+            Assert.Equal("Done", fsm.ActiveStateName);
         }
 
         [Theory]
@@ -245,7 +246,7 @@ namespace Spaces.Tests.PlayMaker
             toLimit.setToLimit = true;
             toLimit.limit = RotatableSetter.RotatableLimits.UpperLimit;
             EngineHost.Step(0.02f);
-            Assert.Equal(2, rotary.CurrentStep);
+            Assert.Equal(Quaternion.AngleAxis(90f, Vector3.forward), rotary.transform.localRotation);
             Assert.Equal(90f, valve.TotalTurnAngle);
 
             var toAngle = Acting(new RotatableSetter());
