@@ -145,7 +145,7 @@ namespace Melritec.Spaces.Clara
                 }
                 if (immediate != null)
                 {
-                    // Immediate calls run before this chunk's text reaches the bubble.
+                    // Instant calls run before this chunk's text reaches the bubble.
                     functionExecutor?.ExecuteAll(immediate);
                 }
             }
@@ -166,13 +166,13 @@ namespace Melritec.Spaces.Clara
         ///   the end of speech; any other <c>enter_space</c> runs immediately.
         /// - <c>trigger_event</c> uses the timing of the named trigger in
         ///   <see cref="Melritec.Spaces.ClaraContext.ClaraEventTrigger"/>, falling back
-        ///   to TranscriptRender when no trigger matches.
+        ///   to SpeechPosition when no trigger matches.
         /// - Visible action functions are synced to the transcript render.
         /// - Everything else runs immediately.
         /// </summary>
         private static Melritec.Spaces.ClaraContext.ClaraEventTriggerTiming ClassifyTiming(ClaraFunctionCall fn)
         {
-            // Names are compared in lowercase; a null name falls through to Immediate.
+            // Names are compared in lowercase; a null name falls through to Instant.
             string name = fn.FunctionName?.ToLowerInvariant();
 
             if (name == "enter_space")
@@ -189,7 +189,7 @@ namespace Melritec.Spaces.Clara
             if (name == "trigger_event")
             {
                 var trigger = ResolveTrigger(fn.GetParameter("target", null));
-                // A known trigger supplies its own timing, which may be Immediate.
+                // A known trigger supplies its own timing, which may be Instant.
                 return trigger != null
                     ? trigger.TriggerTiming
                     : Melritec.Spaces.ClaraContext.ClaraEventTriggerTiming.SpeechPosition;
@@ -201,7 +201,7 @@ namespace Melritec.Spaces.Clara
         }
 
         /// <summary>
-        /// Function names that go to TranscriptRender as top-level calls
+        /// Function names that go to SpeechPosition as top-level calls
         /// (the <c>enter_space</c> + <c>trigger_event</c> cases are handled
         /// before this in <see cref="ClassifyTiming"/>).
         /// </summary>
@@ -225,7 +225,7 @@ namespace Melritec.Spaces.Clara
         ///      contain every token of the other, and the candidate whose token
         ///      count is closest to the target's wins.
         ///
-        /// Returns null when nothing matches — caller defaults to TranscriptRender.
+        /// Returns null when nothing matches — caller defaults to SpeechPosition.
         /// </summary>
         internal static Melritec.Spaces.ClaraContext.ClaraEventTrigger ResolveTrigger(string targetId)
         {
@@ -361,7 +361,7 @@ namespace Melritec.Spaces.Clara
             List<ClaraFunctionCall> spoken = null;
             foreach (var fn in result.Functions)
             {
-                // Only calls that classify as TranscriptRender run; others in the text are ignored
+                // Only calls that classify as SpeechPosition run; others in the text are ignored
                 // here.
                 if (ClassifyTiming(fn) == Melritec.Spaces.ClaraContext.ClaraEventTriggerTiming.SpeechPosition)
                 {

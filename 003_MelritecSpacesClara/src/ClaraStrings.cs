@@ -215,9 +215,9 @@ namespace Melritec.Spaces.Clara
         private static void HandleLocaleChanged(Locale locale)
         {
             // The cached table belongs to the old locale, so it is dropped first; otherwise
-            // EnsureTable would return early and keep stale text. A load still running for the
-            // old locale must not hold back the load for the new one.
+            // EnsureTable would return early and keep stale text.
             table = null;
+            // A load still running for the old locale must not hold back the new one.
             loadPending = false;
             EnsureTable();
         }

@@ -27,14 +27,14 @@ namespace Pritatec
         [Tooltip("Event for when this Interactable is released by an interactor")]
         public event ControllerInteraction OnReleased;
         /// <summary>
-        /// Event for when this BaseGrabbable is grabbed by an SYLERIX_Controller
+        /// Event for when this BaseGrabbable is grabbed by an SWX_Controller
         /// </summary>
-        [Tooltip("Event for when this BaseGrabbable is grabbed by an SYLERIX_Controller")]
+        [Tooltip("Event for when this BaseGrabbable is grabbed by an SWX_Controller")]
         public UnityEngine.Events.UnityEvent OnGrabbedEvent;
         /// <summary>
-        /// Event for when this BaseGrabbable is released by an SYLERIX_Controller
+        /// Event for when this BaseGrabbable is released by an SWX_Controller
         /// </summary>
-        [Tooltip("Event for when this BaseGrabbable is released by an SYLERIX_Controller")]
+        [Tooltip("Event for when this BaseGrabbable is released by an SWX_Controller")]
         public UnityEngine.Events.UnityEvent OnReleasedEvent;
         /// <summary>
         /// Is this BaseGrabbable currently grabbed by an interactor?
