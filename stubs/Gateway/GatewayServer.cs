@@ -1,6 +1,8 @@
 // Stand-in for the outside Clara gateway server the program talks to. It is no language model:
 // Clara's reply is computed from what the request sent (the user's message echoed with its
-// markers, the number of history messages, the runtime context parts that came with it).
+// markers, the number of history messages, the runtime context parts that came with it). Its /stt
+// route is a plain stand-in too: no speech recognizer can be had here, so it answers from the
+// recording itself (silence, or how long the sound lasts).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -16,7 +18,7 @@ namespace Melritec.Spaces.Gateway
 {
     /// <summary>
     /// The stand-in Clara gateway: an HTTP server on 127.0.0.1 answering <c>POST /chat</c> with a
-    /// server-sent event stream and <c>POST /tts</c> with a WAV, checking the API key and a
+    /// server-sent event stream, <c>POST /tts</c> with a WAV and <c>POST /stt</c> with a transcript, checking the API key and a
     /// per-user usage limit (requests per fixed window) on every route.
     /// </summary>
     public class GatewayServer : IDisposable
@@ -29,6 +31,7 @@ namespace Melritec.Spaces.Gateway
         private const double MinimumSpeechSeconds = 0.3;
         private const double ToneFrequency = 220.0;
         private const double ToneAmplitude = 600.0;
+        private const int SilenceThreshold = 300;
 
         // The marker pattern of the client's ClaraFunctionParser: [[name]] or [[name:key=value,...]].
         private static readonly Regex MarkerPattern = new Regex(
@@ -195,6 +198,10 @@ namespace Melritec.Spaces.Gateway
                 else if (route == "POST /tts")
                 {
                     await HandleTtsAsync(request, response).ConfigureAwait(false);
+                }
+                else if (route == "POST /stt")
+                {
+                    await HandleSttAsync(request, response).ConfigureAwait(false);
                 }
                 else if (request.Url.AbsolutePath.StartsWith(WorkspacesPath) && (request.HttpMethod == "GET" || request.HttpMethod == "PUT"))
                 {
@@ -384,6 +391,76 @@ namespace Melritec.Spaces.Gateway
 
             string audio = BuildWavBase64(SpokenText(tts.text).Length);
             await WriteJsonAsync(response, 200, new { success = true, audio, text = tts.text }).ConfigureAwait(false);
+        }
+
+        /// <summary>
+        /// A stand-in for speech recognition: an empty text when every sample is near silence,
+        /// else the length of the sound heard; audio that is no 16-bit PCM WAV is a 400.
+        /// </summary>
+        private async Task HandleSttAsync(HttpListenerRequest request, HttpListenerResponse response)
+        {
+            SttRequest stt;
+            try
+            {
+                stt = await ReadJsonAsync<SttRequest>(request).ConfigureAwait(false);
+            }
+            catch (JsonException e)
+            {
+                await WriteJsonAsync(response, 400, new { error = $"Malformed JSON: {e.Message}" }).ConfigureAwait(false);
+                return;
+            }
+
+            double seconds = ReadWav(stt.audio, out bool silent);
+            if (seconds < 0)
+            {
+                await WriteJsonAsync(response, 400, new { error = "Audio is not a 16-bit PCM WAV" }).ConfigureAwait(false);
+                return;
+            }
+
+            string text = silent ? "" : string.Format(CultureInfo.InvariantCulture, "({0:0.0} s of speech)", seconds);
+            await WriteJsonAsync(response, 200, new { success = true, text }).ConfigureAwait(false);
+        }
+
+        /// <summary>
+        /// Reads a base64 16-bit PCM WAV: its length in seconds and whether every sample is near
+        /// silence; -1 when it is no such WAV.
+        /// </summary>
+        private static double ReadWav(string base64, out bool silent)
+        {
+            silent = true;
+            byte[] wav;
+            try
+            {
+                wav = Convert.FromBase64String(base64 ?? "");
+            }
+            catch (FormatException)
+            {
+                return -1;
+            }
+            if (wav.Length < 12 || Encoding.ASCII.GetString(wav, 0, 4) != "RIFF" || Encoding.ASCII.GetString(wav, 8, 4) != "WAVE")
+            {
+                return -1;
+            }
+
+            int bytesPerSecond = 0;
+            for (int position = 12; position + 8 <= wav.Length; position += 8 + BitConverter.ToInt32(wav, position + 4))
+            {
+                string chunkId = Encoding.ASCII.GetString(wav, position, 4);
+                if (chunkId == "fmt " && BitConverter.ToInt16(wav, position + 22) == 16)
+                {
+                    bytesPerSecond = BitConverter.ToInt32(wav, position + 16);
+                }
+                else if (chunkId == "data" && bytesPerSecond > 0)
+                {
+                    int end = Math.Min(wav.Length, position + 8 + BitConverter.ToInt32(wav, position + 4));
+                    for (int sample = position + 8; sample + 1 < end; sample += 2)
+                    {
+                        silent &= Math.Abs((int)BitConverter.ToInt16(wav, sample)) < SilenceThreshold;
+                    }
+                    return (double)(end - position - 8) / bytesPerSecond;
+                }
+            }
+            return -1;
         }
 
         /// <summary>Clara's first message: the history count, then the user's message with its markers.</summary>
@@ -632,6 +709,11 @@ namespace Melritec.Spaces.Gateway
         private class TtsRequest
         {
             public string text;
+        }
+
+        private class SttRequest
+        {
+            public string audio;
         }
     }
 }
