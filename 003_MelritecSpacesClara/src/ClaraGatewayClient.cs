@@ -617,6 +617,121 @@ namespace Melritec.Spaces.Clara {
 
         #endregion
 
+        #region STT Methods
+
+        /// <summary>
+        /// Request a transcript of a recording via the gateway. The samples go as base64-encoded
+        /// 16-bit PCM mono WAV; an empty transcript means no speech was heard.
+        /// </summary>
+        public IEnumerator RequestSTT(
+            float[] samples,
+            int sampleRate,
+            Action<string> onSuccess,
+            Action<string> onError,
+            Action<GatewayLimitError> onLimitReached = null)
+        {
+            if (string.IsNullOrEmpty(gatewayUrl) || string.IsNullOrEmpty(apiKey))
+            {
+                string missing = string.IsNullOrEmpty(gatewayUrl) ? "Gateway URL" : "Gateway API key";
+                Debug.LogWarning($"[ClaraGateway] {missing} not configured");
+                onError?.Invoke($"{missing} not configured");
+                yield break;
+            }
+
+            var jsonPayload = JsonUtility.ToJson(new STTRequest { audio = EncodeWav(samples, sampleRate) });
+
+            using (var request = new UnityWebRequest($"{gatewayUrl.TrimEnd('/')}/stt", "POST"))
+            {
+                request.uploadHandler = new UploadHandlerRaw(Encoding.UTF8.GetBytes(jsonPayload));
+                request.downloadHandler = new DownloadHandlerBuffer();
+                request.SetRequestHeader("Content-Type", "application/json; charset=utf-8");
+                request.SetRequestHeader("X-API-Key", apiKey);
+                if (!string.IsNullOrEmpty(userId))
+                {
+                    request.SetRequestHeader("X-User-Id", userId);
+                }
+
+                yield return request.SendWebRequest();
+
+                string responseBody = request.downloadHandler?.text;
+                if (request.responseCode == 429)
+                {
+                    GatewayLimitError limitError = TryParseLimitError(responseBody)
+                        ?? new GatewayLimitError { error = "Usage limit reached", type = "user_limit", scope = "user" };
+                    Debug.LogWarning($"[ClaraGateway] STT usage limit reached ({limitError.type}): {limitError.error}");
+                    onLimitReached?.Invoke(limitError);
+                    onError?.Invoke(limitError.error);
+                    yield break;
+                }
+
+                if (request.result != UnityWebRequest.Result.Success)
+                {
+                    string errorMessage = request.error;
+                    try
+                    {
+                        string bodyError = JsonUtility.FromJson<GatewayErrorResponse>(responseBody)?.error;
+                        errorMessage = string.IsNullOrEmpty(bodyError) ? errorMessage : bodyError;
+                    }
+                    catch
+                    {
+                        // Use raw error if JSON parsing fails
+                    }
+                    Debug.LogError($"[ClaraGateway] STT request failed: {errorMessage}");
+                    onError?.Invoke(errorMessage);
+                    yield break;
+                }
+
+                try
+                {
+                    var response = JsonUtility.FromJson<STTResponse>(responseBody);
+                    if (response.success)
+                    {
+                        onSuccess?.Invoke(response.text ?? string.Empty);
+                    }
+                    else
+                    {
+                        onError?.Invoke("STT response was not successful");
+                    }
+                }
+                catch (Exception e)
+                {
+                    Debug.LogError($"[ClaraGateway] Failed to parse STT response: {e.Message}");
+                    onError?.Invoke($"Failed to parse STT response: {e.Message}");
+                }
+            }
+        }
+
+        /// <summary>
+        /// A recording as base64-encoded 16-bit PCM mono WAV, the form TTS audio comes back in.
+        /// </summary>
+        private static string EncodeWav(float[] samples, int sampleRate)
+        {
+            using (var memory = new System.IO.MemoryStream())
+            using (var writer = new System.IO.BinaryWriter(memory))
+            {
+                writer.Write(Encoding.ASCII.GetBytes("RIFF"));
+                writer.Write(36 + samples.Length * 2);
+                writer.Write(Encoding.ASCII.GetBytes("WAVEfmt "));
+                writer.Write(16);
+                writer.Write((short)1);
+                writer.Write((short)1);
+                writer.Write(sampleRate);
+                writer.Write(sampleRate * 2);
+                writer.Write((short)2);
+                writer.Write((short)16);
+                writer.Write(Encoding.ASCII.GetBytes("data"));
+                writer.Write(samples.Length * 2);
+                foreach (float sample in samples)
+                {
+                    writer.Write((short)(Mathf.Clamp(sample, -1f, 1f) * short.MaxValue));
+                }
+                writer.Flush();
+                return Convert.ToBase64String(memory.ToArray());
+            }
+        }
+
+        #endregion
+
         #region Data Classes
 
         /// <summary>
@@ -1027,6 +1142,20 @@ namespace Melritec.Spaces.Clara {
         private class TTSResponse
         {
             public string audio;   // base64-encoded audio
+            public string text;
+            public bool success;
+        }
+
+        // STT request/response structures
+        [System.Serializable]
+        private class STTRequest
+        {
+            public string audio;   // base64-encoded 16-bit PCM mono WAV
+        }
+
+        [System.Serializable]
+        private class STTResponse
+        {
             public string text;
             public bool success;
         }
