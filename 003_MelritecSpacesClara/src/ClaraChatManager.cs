@@ -443,6 +443,7 @@ namespace Melritec.Spaces.Clara {
 
 		private void HandleAIError(string error) {
 			if (SuppressAIProcessing) {
+				errorReporter.TryConsumeAIErrorSuppression();
 				FinishAILifecycle();
 				return;
 			}

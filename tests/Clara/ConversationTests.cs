@@ -112,6 +112,24 @@ namespace Spaces.Tests.Clara
         }
 
         [Fact]
+        public void ALimitWhileSuppressedLeavesALaterErrorShown()
+        {
+            StartGateway(usageLimit: 0);
+            BuildClara();
+            Type("Hello");
+            Manager.SuppressAIProcessing = true;
+            RunUntil(() => Send.interactable);
+
+            Manager.SuppressAIProcessing = false;
+            Gateway.Stop();
+            Type("Again");
+            FinishTurn();
+
+            Assert.StartsWith("Clara: Sorry, I encountered an error: ", Shown.Last());
+            Assert.True(Send.interactable);
+        }
+
+        [Fact]
         public void AGuestOutsideAStationaryZoneGetsNoTurn()
         {
             StartGateway();
