@@ -742,6 +742,7 @@ namespace Melritec.Spaces.Clara {
             private readonly System.Text.StringBuilder fullResponse = new System.Text.StringBuilder();
             private readonly System.Text.StringBuilder rawResponse = new System.Text.StringBuilder();
             private string buffer = "";
+            private readonly System.Text.Decoder utf8Decoder = Encoding.UTF8.GetDecoder();
             private readonly System.Action<string> onChunk;
             private readonly System.Action<bool> onRagDecision;
             private readonly System.Action<string> onGatewayError;
@@ -781,9 +782,10 @@ namespace Melritec.Spaces.Clara {
                     return true;
                 }
 
-                // Decodes each network chunk on its own; a multi-byte UTF-8 character split across
-                // two chunks will decode incorrectly at the boundary.
-                var chunk = Encoding.UTF8.GetString(data, 0, dataLength);
+                // The decoder keeps the first bytes of a multi-byte UTF-8 character split across
+                // two chunks until the rest arrives.
+                var chars = new char[utf8Decoder.GetCharCount(data, 0, dataLength)];
+                var chunk = new string(chars, 0, utf8Decoder.GetChars(data, 0, dataLength, chars, 0));
 
                 // Keep raw response for error handling
                 rawResponse.Append(chunk);

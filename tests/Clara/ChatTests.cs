@@ -1,5 +1,10 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading.Tasks;
 using Melritec.Spaces.Clara;
 using Melritec.Spaces.ClaraContext;
 using UnityEngine;
@@ -95,6 +100,36 @@ namespace Spaces.Tests.Clara
             FinishTurn();
             Assert.StartsWith("Clara: Sorry, I encountered an error: ", Shown.Last());
             Assert.Equal(3, Shown.Count);
+        }
+
+        [Fact]
+        public void ACharacterCutBetweenTwoNetworkChunksArrivesWhole()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var url = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
+            probe.Stop();
+            using var server = new HttpListener();
+            server.Prefixes.Add(url);
+            server.Start();
+            _ = Task.Run(async () =>
+            {
+                var context = await server.GetContextAsync();
+                var body = Encoding.UTF8.GetBytes("event: chunk\ndata: {\"content\":\"Grüße\"}\n\n");
+                var cut = Array.IndexOf(body, (byte)0xC3) + 1;
+                context.Response.SendChunked = true;
+                await context.Response.OutputStream.WriteAsync(body, 0, cut);
+                await context.Response.OutputStream.FlushAsync();
+                await Task.Delay(200);
+                await context.Response.OutputStream.WriteAsync(body, cut, body.Length - cut);
+                context.Response.Close();
+            });
+            BuildClara(url);
+
+            Type("Hello");
+            FinishTurn();
+
+            Assert.Equal("Clara: Grüße", Shown.Last());
         }
 
         private class Microphone : MonoBehaviour, IClaraSTTEventSource
