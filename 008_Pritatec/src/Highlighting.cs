@@ -188,7 +188,7 @@ namespace Pritatec
                 System.Collections.Generic.List<Outline> foundOutlineComponents = new System.Collections.Generic.List<Outline>();
                 foreach (Renderer mesh in highlightedMeshes)
                 {
-                    Outline outline = mesh.gameObject.GetComponent<Outline>();
+                    Outline outline = mesh != null ? mesh.gameObject.GetComponent<Outline>() : null;
                     if (outline != null)
                     {
                         foundOutlineComponents.Add(outline);

@@ -105,5 +105,16 @@ namespace Spaces.Tests.Interaction
             Assert.False(highlight.IsMarked);
             Assert.Equal("Standard", PaintShader);
         }
+
+        [Fact]
+        public void AHighlightSetUpWithAnEmptyMeshSlotTintsTheOthers()
+        {
+            var lamp = Spawn<Highlighting>("Lamp", null, ("highlightedMeshes", new Renderer[] { null, renderer }));
+
+            lamp.UpdatePropertiesAndActivateHighlight(new HighlightConfig { highlightColor = Color.green });
+
+            Assert.Equal(Color.green, paint.GetColor(TintId));
+            Assert.DoesNotContain(Logs, l => l.Type == LogType.Exception);
+        }
     }
 }
