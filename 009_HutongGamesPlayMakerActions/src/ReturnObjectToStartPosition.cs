@@ -59,6 +59,7 @@ namespace HutongGames.PlayMaker.Actions
             // GameObject is the ReturnToStartPosition component, not a Unity GameObject. It is
             // null when go is empty, and this line then throws.
             GameObject.ReturnToStart();
+            Fsm.Event(sendEvent);
             Finish();
         }
     }

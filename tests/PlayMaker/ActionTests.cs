@@ -226,9 +226,13 @@ namespace Spaces.Tests.PlayMaker
             cube.transform.position = new Vector3(5f, 3f, 0f);
             cube.GetComponent<Rigidbody>().velocity = Vector3.one;
 
-            Acting(new ReturnObjectToStartPosition()).go = Ref(cube.gameObject);
+            var reset = Acting(new ReturnObjectToStartPosition());
+            reset.go = Ref(cube.gameObject);
+            reset.sendEvent = new FsmEvent("Reset");
+            fsm.AddTransition("Acting", "Reset", "Done");
             EngineHost.Step(0.02f);
 
+            Assert.Equal("Done", fsm.ActiveStateName);
             Assert.Equal(new Vector3(1f, 0f, 0f), cube.transform.position);
             Assert.Equal(Vector3.zero, cube.GetComponent<Rigidbody>().velocity);
         }
