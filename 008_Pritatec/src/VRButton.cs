@@ -129,6 +129,7 @@ namespace Pritatec
 			isClicked = false;
 			nearClickLatched = false;
 			m_FarPressures.Clear();
+			registeredColliders.Clear();
 		}
 
 		protected virtual void OnDisable()

@@ -125,6 +125,25 @@ namespace Spaces.Tests.Interaction
         }
 
         [Fact]
+        public void AFingerThatLeftWhileTheButtonWasDisabledNoLongerHoldsItDown()
+        {
+            var first = Finger("Hands");
+            var second = Finger("Hands");
+            Touch(first, 0.15f);
+            button.IsInteractable = false;
+            Leave(first);
+            button.IsInteractable = true;
+
+            Touch(second, 0.15f);
+            Touch(second, -0.01f);
+            Leave(second);
+            Frames(10);
+
+            Assert.Equal(1, clicks);
+            AssertFace(0.1f, Idle);
+        }
+
+        [Fact]
         public void OnlyAHandOrWithIndexFingerOnlyAnIndexFingerEnteringAboveTheRestingHeightPresses()
         {
             var stick = Finger("Untagged");
