@@ -122,6 +122,7 @@ namespace Melritec.Spaces.ClaraContext
                 .Where(p => p != null && p.gameObject.activeInHierarchy)
                 .GroupBy(p => SanitizeTargetId(p.DisplayName))
                 .ToList();
+            var takenIds = new HashSet<string>(groupedProviders.Select(g => g.Key));
 
             foreach (var group in groupedProviders)
             {
@@ -138,11 +139,18 @@ namespace Melritec.Spaces.ClaraContext
                     .OrderBy(p => GetHierarchyPath(p.transform))
                     .ToList();
 
+                var suffix = 0;
                 for (var i = 0; i < orderedProviders.Count; i++)
                 {
                     // Suffixes start at 1 and are appended with no separator: two "Lamp" providers
-                    // become "Lamp1" and "Lamp2"; the single one stays "Lamp".
-                    targetIdCache[orderedProviders[i]] = $"{group.Key}{i + 1}";
+                    // become "Lamp1" and "Lamp2"; the single one stays "Lamp". A suffixed ID that
+                    // another provider already has is skipped.
+                    var targetId = $"{group.Key}{++suffix}";
+                    while (!takenIds.Add(targetId))
+                    {
+                        targetId = $"{group.Key}{++suffix}";
+                    }
+                    targetIdCache[orderedProviders[i]] = targetId;
                 }
             }
 

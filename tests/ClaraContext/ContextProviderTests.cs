@@ -43,6 +43,12 @@ namespace Spaces.Tests.ClaraContext
 
             second.gameObject.SetActive(false);
             Assert.Equal("Lamp", first.TargetId);
+
+            second.gameObject.SetActive(true);
+            var other = Spawn<ClaraContextProvider>("D", null, ("displayName", "Lamp1"));
+            Assert.Equal("Lamp1", other.TargetId);
+            Assert.Equal("Lamp2", first.TargetId);
+            Assert.Equal("Lamp3", second.TargetId);
         }
     }
 }
