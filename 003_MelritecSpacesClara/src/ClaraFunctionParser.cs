@@ -156,6 +156,7 @@ namespace Melritec.Spaces.Clara
             }
             else
             {
+                lastProcessedWasFunction = wasFunction;
                 // No partial function - output remaining (but skip separator-only text after function)
                 if (!wasFunction || !IsOnlySeparators(remaining))
                 {
