@@ -171,8 +171,9 @@ namespace Pritatec
 				isPointerOver = true;
 			}
 
-			// Setting the field to null only drops the handle; a running spring coroutine keeps
-			// going.
+			// A running spring is stopped, so no second one can start beside it.
+			if ( springBehaviourRoutine != null )
+				StopCoroutine( springBehaviourRoutine );
 			springBehaviourRoutine = null;
 			onPointerEnter?.Invoke();
 		}
