@@ -44,9 +44,8 @@ namespace HutongGames.PlayMaker.Actions
 
         public override void SetState()
         {
-            // The angle must be set even when setToLimit is on, where it is not used; a None angle
-            // blocks the limit path as well.
-            if (angle.IsNone)
+            // The angle is only needed when setToLimit is off.
+            if (!setToLimit && angle.IsNone)
             {
                 LogError("The FsmVariable for Angle is None!");
                 return;

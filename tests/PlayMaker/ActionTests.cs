@@ -268,10 +268,9 @@ namespace Spaces.Tests.PlayMaker
             toStep.RotarySwitchGO = Ref(rotary.gameObject);
             toStep.stepID = new FsmInt { UseVariable = true };
             var valve = new GameObject("Valve").AddComponent<Rotatable>();
-            var toLimit = Then("Acting", "Opening", new RotatableSetter());
-            toLimit.RotatableGO = Ref(valve.gameObject);
-            toLimit.setToLimit = true;
-            toLimit.angle = new FsmFloat { UseVariable = true };
+            var toAngle = Then("Acting", "Opening", new RotatableSetter());
+            toAngle.RotatableGO = Ref(valve.gameObject);
+            toAngle.angle = new FsmFloat { UseVariable = true };
 
             EngineHost.Step(0.02f);
 
