@@ -44,11 +44,12 @@ namespace HutongGames.PlayMaker.Actions
 
             public override void OnEnter()
             {
-                // A missing HoloObject logs an error and returns before base.OnEnter. The action
-                // then never finishes and never applies showHologram.
+                // A missing HoloObject logs an error and finishes before base.OnEnter, so
+                // showHologram is never applied.
                 if (SnapField.HoloObject == null)
                 {
                     LogError("SnapField " + gameObject.Value + " references no Holograms!");
+                    Finish();
                     return;
                 }
                 // activeSelf ignores the parents' state, so the restore brings back the object's
