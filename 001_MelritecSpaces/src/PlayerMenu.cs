@@ -486,7 +486,7 @@ namespace Melritec.Spaces
                 SpacesPlatformClient.instance.GetSingleWorkspaceInfo(delegate (ApiMessage msg)
                 {
                     SetWorkspaceButton(msg.workspace);
-                }, null, workspaceController.workspaceIdentifier);
+                }, delegate (string error) { isContentDisplaySetUp = false; }, workspaceController.workspaceIdentifier);
                 isContentDisplaySetUp = true;
             }
             else
