@@ -145,11 +145,11 @@ namespace Melritec.Spaces.ClaraContext
                     // Suffixes start at 1 and are appended with no separator: two "Lamp" providers
                     // become "Lamp1" and "Lamp2"; the single one stays "Lamp". A suffixed ID that
                     // another provider already has is skipped.
-                    var targetId = $"{group.Key}{++suffix}";
-                    while (!takenIds.Add(targetId))
+                    string targetId;
+                    do
                     {
                         targetId = $"{group.Key}{++suffix}";
-                    }
+                    } while (!takenIds.Add(targetId));
                     targetIdCache[orderedProviders[i]] = targetId;
                 }
             }
