@@ -195,7 +195,7 @@ namespace Melritec.Spaces.Clara {
 			}
 
 			string welcome = string.IsNullOrEmpty(welcomeMessage)
-				? ClaraStrings.Get("Clara.Chat.Welcome")
+				? ClaraStrings.Get(ClaraStrings.ChatWelcome)
 				: welcomeMessage;
 			AddClaraMessage(welcome);
 		}
@@ -222,7 +222,7 @@ namespace Melritec.Spaces.Clara {
 			chatUI.ClearAllMessages();
 			// Uses PostHistoryMessage so that OnClaraMessageSent is not raised again for a welcome
 			// that was already announced.
-			PostHistoryMessage(new ClaraChatMessage(ClaraChatMessage.Sender.Clara, ClaraStrings.Get("Clara.Chat.Welcome")));
+			PostHistoryMessage(new ClaraChatMessage(ClaraChatMessage.Sender.Clara, ClaraStrings.Get(ClaraStrings.ChatWelcome)));
 		}
 
 		/// <summary>
@@ -250,9 +250,9 @@ namespace Melritec.Spaces.Clara {
 
 			// Local debug-log toggle (not gated by SuppressAIProcessing).
 			if (ClaraDebugLog.IsCommand(messageContent)) {
-				bool enabled = ClaraDebugLog.Toggle();
+				bool debugLogEnabled = ClaraDebugLog.Toggle();
 				chatUI.AddMessage(new ClaraChatMessage(ClaraChatMessage.Sender.Clara,
-					enabled
+					debugLogEnabled
 						? "Debug-Log aktiviert. Ab jetzt wird pro Anfrage eine Datei mit Anfrage und allen Antworten gespeichert unter:\n" + ClaraDebugLog.OutputFolder + "\n(Deaktiviert sich bei Raumwechsel und Neustart automatisch; erneut /debuglog senden zum Ausschalten.)"
 						: "Debug-Log deaktiviert."));
 				return;
@@ -301,7 +301,7 @@ namespace Melritec.Spaces.Clara {
 				aiService.ProcessMessage(messageContent, RequestOrigin);
 			} else {
 				Debug.LogWarning("[ClaraChatManager] No ClaraAIService assigned; replying with unavailable notice.");
-				AddClaraMessage(ClaraStrings.Get("Clara.Chat.NoAiService"));
+				AddClaraMessage(ClaraStrings.Get(ClaraStrings.ChatNoAiService));
 				turn.End();
 			}
 		}

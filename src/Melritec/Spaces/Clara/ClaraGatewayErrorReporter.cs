@@ -72,7 +72,7 @@ namespace Melritec.Spaces.Clara
         {
             UnityEngine.Debug.LogError($"[ClaraGatewayErrorReporter] AI Error: {error}");
 
-            string message = ClaraStrings.Get("Clara.Error.AI", error);
+            string message = ClaraStrings.Get(ClaraStrings.ErrorAI, error);
 
             // Overwriting keeps the partial answer from staying next to the error; the stream
             // state is left as is, so the caller still ends the stream.
@@ -121,7 +121,7 @@ namespace Melritec.Spaces.Clara
             }
 
             UnityEngine.Debug.LogError($"[ClaraGatewayErrorReporter] STT Error: {error}");
-            addClaraMessage(ClaraStrings.Get("Clara.Error.Voice", error));
+            addClaraMessage(ClaraStrings.Get(ClaraStrings.ErrorVoice, error));
         }
 
         /// <summary>

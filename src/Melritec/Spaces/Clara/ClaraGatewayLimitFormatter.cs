@@ -18,20 +18,20 @@ namespace Melritec.Spaces.Clara
             // A null limit still gives the player a generic message instead of failing.
             if (limitError == null)
             {
-                return ClaraStrings.Get("Clara.Limit.Generic");
+                return ClaraStrings.Get(ClaraStrings.LimitGeneric);
             }
 
             // Distinguish the two buckets so players know whether waiting helps:
             // an org-wide quota reset doesn't matter if they're personally exhausted, and vice versa.
             string quotaSource = limitError.IsClientLimit
-                ? ClaraStrings.Get("Clara.Limit.Organization")
-                : ClaraStrings.Get("Clara.Limit.Personal");
+                ? ClaraStrings.Get(ClaraStrings.LimitOrganization)
+                : ClaraStrings.Get(ClaraStrings.LimitPersonal);
 
             // Zero or negative seconds give an empty hint, so only the quota source is returned.
             string retry = FormatRetryAfter(limitError.retry_after_seconds);
             if (!string.IsNullOrEmpty(retry))
             {
-                return ClaraStrings.Get("Clara.Limit.RetryIn", quotaSource, retry);
+                return ClaraStrings.Get(ClaraStrings.LimitRetryIn, quotaSource, retry);
             }
 
             return quotaSource;
@@ -62,8 +62,8 @@ namespace Melritec.Spaces.Clara
             if (seconds < 60)
             {
                 return seconds == 1
-                    ? ClaraStrings.Get("Clara.Duration.Second")
-                    : ClaraStrings.Get("Clara.Duration.Seconds", seconds);
+                    ? ClaraStrings.Get(ClaraStrings.DurationSecond)
+                    : ClaraStrings.Get(ClaraStrings.DurationSeconds, seconds);
             }
 
             if (seconds < 3600)
@@ -72,8 +72,8 @@ namespace Melritec.Spaces.Clara
                 // gives 60 minutes.
                 int minutes = UnityEngine.Mathf.CeilToInt(seconds / 60f);
                 return minutes == 1
-                    ? ClaraStrings.Get("Clara.Duration.Minute")
-                    : ClaraStrings.Get("Clara.Duration.Minutes", minutes);
+                    ? ClaraStrings.Get(ClaraStrings.DurationMinute)
+                    : ClaraStrings.Get(ClaraStrings.DurationMinutes, minutes);
             }
 
             if (seconds < 86400)
@@ -81,15 +81,15 @@ namespace Melritec.Spaces.Clara
                 // Rounds up: 3601 s gives 2 hours.
                 int hours = UnityEngine.Mathf.CeilToInt(seconds / 3600f);
                 return hours == 1
-                    ? ClaraStrings.Get("Clara.Duration.Hour")
-                    : ClaraStrings.Get("Clara.Duration.Hours", hours);
+                    ? ClaraStrings.Get(ClaraStrings.DurationHour)
+                    : ClaraStrings.Get(ClaraStrings.DurationHours, hours);
             }
 
             // Rounds up with no upper unit: 90000 s gives 2 days.
             int days = UnityEngine.Mathf.CeilToInt(seconds / 86400f);
             return days == 1
-                ? ClaraStrings.Get("Clara.Duration.Day")
-                : ClaraStrings.Get("Clara.Duration.Days", days);
+                ? ClaraStrings.Get(ClaraStrings.DurationDay)
+                : ClaraStrings.Get(ClaraStrings.DurationDays, days);
         }
     }
 }
