@@ -305,11 +305,11 @@ namespace Melritec.Spaces
         {
             // The main menu and this menu are not shown together, so the main menu is closed
             // first.
-            MainMenuUI mainMenu = HotkeyManager.MainMenu;
+            MainMenuUI mainMenuUI = HotkeyManager.MainMenu;
 
-            if(mainMenu != null && mainMenu.gameObject.activeInHierarchy == true)
+            if(mainMenuUI != null && mainMenuUI.gameObject.activeInHierarchy == true)
             {
-                mainMenu.CloseMenu();
+                mainMenuUI.CloseMenu();
             }
 
             menuIsOpen = true;
@@ -441,7 +441,7 @@ namespace Melritec.Spaces
             }
             roomCallback = delegate ()
             {
-                RoomEnteringPopup.Instance.Show(room, null); ;
+                RoomEnteringPopup.Instance.Show(room, null);
             };
             roomButton.onClick.AddListener(roomCallback);
             roomButton.gameObject.SetActive(true);

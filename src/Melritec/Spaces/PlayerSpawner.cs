@@ -159,8 +159,7 @@ namespace Melritec.Spaces
         {
             // Picks uniformly among all spawn locations. The upper bound of Random.Range for
             // integers is exclusive, so the index stays in range.
-            var randomStartPose = startPoses[Random.Range(0, startPoses.Length)];
-            return randomStartPose.GetStartPose();
+            return startPoses[Random.Range(0, startPoses.Length)].GetStartPose();
         }
     }
 }
