@@ -17,7 +17,7 @@ namespace HutongGames.PlayMaker.Actions
         public FsmEvent sendEvent;
 
         /// <summary>
-        /// This hides PritatecStateAction's flag and defaults to true in Reset. Since reset() calls
+        /// Defaults to true in Reset. Since ReturnToStartAndFinish() calls
         /// Finish on entry, however, OnUpdate is not expected to run.
         /// </summary>
         [Tooltip("Repeat every frame while the state is active. Useful if you're waiting for any to be true.")]
@@ -43,18 +43,18 @@ namespace HutongGames.PlayMaker.Actions
 
         public override void OnEnter()
         {
-            reset();
+            ReturnToStartAndFinish();
         }
 
         public override void OnUpdate()
         {
             if (everyFrame)
             {
-                reset();
+                ReturnToStartAndFinish();
             }
         }
 
-        private void reset()
+        private void ReturnToStartAndFinish()
         {
             // GameObject is the ReturnToStartPosition component, not a Unity GameObject. It is
             // null when go is empty, and this line then throws.

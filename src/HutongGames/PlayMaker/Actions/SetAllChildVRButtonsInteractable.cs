@@ -33,14 +33,14 @@ namespace HutongGames.PlayMaker.Actions
         private void SetChildrenInteractable(Transform parent)
         {
             // Depth-first recursion over the whole subtree, including children that are inactive.
-            foreach (Transform item in parent)
+            foreach (Transform child in parent)
             {
-                VRButton component = item.GetComponent<VRButton>();
-                if (component != null)
+                VRButton button = child.GetComponent<VRButton>();
+                if (button != null)
                 {
-                    component.IsInteractable = interactable.Value;
+                    button.IsInteractable = interactable.Value;
                 }
-                SetChildrenInteractable(item);
+                SetChildrenInteractable(child);
             }
         }
     }

@@ -33,14 +33,14 @@ namespace HutongGames.PlayMaker.Actions
         private void SetChildrenInteractable(Transform parent)
         {
             // Depth-first recursion; a very deep hierarchy means a deep call stack.
-            foreach (Transform item in parent)
+            foreach (Transform child in parent)
             {
-                Interactable component = item.GetComponent<Interactable>();
-                if (component != null)
+                Interactable childInteractable = child.GetComponent<Interactable>();
+                if (childInteractable != null)
                 {
-                    component.IsInteractable = interactable.Value;
+                    childInteractable.IsInteractable = interactable.Value;
                 }
-                SetChildrenInteractable(item);
+                SetChildrenInteractable(child);
             }
         }
     }

@@ -23,14 +23,14 @@ namespace HutongGames.PlayMaker.Actions
 
         public override void OnEnter()
         {
-            VRButton component = gameObject.Value.GetComponent<VRButton>();
-            if (component == null)
+            VRButton button = gameObject.Value.GetComponent<VRButton>();
+            if (button == null)
             {
                 LogError("Missing VRButton component!");
                 Finish();
                 return;
             }
-            component.IsInteractable = interactable.Value;
+            button.IsInteractable = interactable.Value;
             Finish();
         }
     }
