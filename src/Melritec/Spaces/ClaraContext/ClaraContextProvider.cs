@@ -189,8 +189,8 @@ namespace Melritec.Spaces.ClaraContext
                 if (char.IsLetterOrDigit(c) || c == '_' || c == '-')
                 {
                     // Leading separators are dropped because nothing has been appended yet;
-                    // trailing ones are dropped because no later kept character flushes them. "
-                    // A, b!" gives "A_b".
+                    // trailing ones are dropped because no later kept character flushes them.
+                    // " A, b!" gives "A_b".
                     if (pendingSeparator && sb.Length > 0)
                     {
                         sb.Append('_');
@@ -233,8 +233,7 @@ namespace Melritec.Spaces.ClaraContext
 
             // The first MonoBehaviour implementing the interface wins; with several aggregators
             // the choice follows FindObjectsOfType order.
-            var monoBehaviours = FindObjectsOfType<MonoBehaviour>();
-            foreach (var mb in monoBehaviours)
+            foreach (var mb in FindObjectsOfType<MonoBehaviour>())
             {
                 if (mb is IClaraContextAggregator aggregator)
                 {

@@ -232,8 +232,7 @@ namespace Melritec.Spaces.ClaraContext
 
         private static IClaraScriptedSpeechService FindService()
         {
-            var monoBehaviours = FindObjectsOfType<MonoBehaviour>();
-            foreach (var mb in monoBehaviours)
+            foreach (var mb in FindObjectsOfType<MonoBehaviour>())
             {
                 // The first matching service in FindObjectsOfType order is used; nothing is
                 // cached, so each trigger searches the scene again.

@@ -126,8 +126,7 @@ namespace Melritec.Spaces.ClaraContext
 
             // Scans every MonoBehaviour in the scene, which costs more the larger the scene; the
             // first match wins.
-            var allBehaviours = FindObjectsOfType<MonoBehaviour>();
-            foreach (var behaviour in allBehaviours)
+            foreach (var behaviour in FindObjectsOfType<MonoBehaviour>())
             {
                 if (behaviour is IClaraStepTracker tracker)
                 {
