@@ -47,7 +47,6 @@ namespace Pritatec
         }
         protected bool isGrabbed;
 
-        [Tooltip("Event for when this BaseGrabbable is snapped by a SnapField")]
         private List<ColliderStateBeforeGrab> colliderStates = new List<ColliderStateBeforeGrab>();
 
         public Collider[] colliders
@@ -136,8 +135,7 @@ namespace Pritatec
             {
                 for (int i = 0; i < colliders.Length; i++)
                 {
-                    ColliderStateBeforeGrab colliderState = new ColliderStateBeforeGrab(colliders[i]);
-                    colliderStates.Add(colliderState);
+                    colliderStates.Add(new ColliderStateBeforeGrab(colliders[i]));
                 }
             }
 

@@ -121,8 +121,7 @@ namespace Pritatec
             // Recursively add renderers of child GameObjects.
             foreach (Transform child in gameObject.transform)
             {
-                List<Renderer> childRenderers = GetAllRenderersInChildren(child.gameObject);
-                renderers.AddRange(childRenderers);
+                renderers.AddRange(GetAllRenderersInChildren(child.gameObject));
             }
 
             return renderers;

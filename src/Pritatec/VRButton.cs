@@ -217,22 +217,22 @@ namespace Pritatec
 			}
 		}
 
-		protected virtual bool IsHand( Transform obj )
+		protected virtual bool IsHand( Transform candidate )
 		{
 			// Recursively search the collider's parent for the "Hands" tag
-			if ( obj.CompareTag( TagData.handTag ) )
+			if ( candidate.CompareTag( TagData.handTag ) )
 				return true;
 
-			return obj.transform.parent != null && IsHand( obj.transform.parent );
+			return candidate.parent != null && IsHand( candidate.parent );
 		}
 
-		protected virtual bool IsIndexFinger( Transform obj )
+		protected virtual bool IsIndexFinger( Transform candidate )
 		{
 			// Recursively search the collider's parent for the index finger tag
-			if ( obj.CompareTag( TagData.indexFingerTag ) )
+			if ( candidate.CompareTag( TagData.indexFingerTag ) )
 				return true;
 
-			return obj.transform.parent != null && IsIndexFinger( obj.transform.parent );
+			return candidate.parent != null && IsIndexFinger( candidate.parent );
 		}
 
 		protected virtual void SetupCollider()
